@@ -260,9 +260,9 @@ internal class HurricaneVisuals
         _spin = new GameObject("Structure").transform;
         _spin.SetParent(_root.transform, worldPositionStays: false);
 
-        _scudMat = Own(Fx.Transparent(Fx.CloudPuff, Color.white, shadows: false, front: false));
-        _rainMat = Own(Fx.Transparent(Fx.RainShaft, Color.white, shadows: false, front: false));
-        _wallMat = Own(Fx.Transparent(Fx.CloudPuff, Color.white, shadows: false, front: false));
+        _scudMat = Own(Fx.Transparent(Fx.CloudPuff, Color.white, false, false));
+        _rainMat = Own(Fx.Transparent(Fx.RainShaft, Color.white, false, false));
+        _wallMat = Own(Fx.Transparent(Fx.CloudPuff, Color.white, false, false));
         // Only this material is checked. On this early return the systems stay null and the
         // targets stay 0, and Update returns before touching the materials.
         if (_scudMat == null)

@@ -13,6 +13,10 @@ namespace ExtremeWeather;
 // Crest's water is active, it is an animated-waves input fed by a displacement texture, so the
 // ocean itself rises and floating things ride it. Otherwise, or once other players are connected,
 // a plain mesh stands in for it. The local player's own craft can also be pushed along by it.
+/// <summary>Where a tsunami comes from: Auto is the open sea, then the compass points clockwise
+/// from north, 45 degrees apart.</summary>
+internal enum TsunamiOrigin { Auto, North, NorthEast, East, SouthEast, South, SouthWest, West, NorthWest }
+
 internal class Tsunami
 {
     // The input shader, identified by name: first looked up directly, then among all loaded shaders.
@@ -57,10 +61,10 @@ internal class Tsunami
         var player = World.PlayerPosition;
         var distance = Plugin.TsunamiStartKm.Value * 1000f;
 
-        // A random wave comes from the direction with the most open water.
+        // An Auto wave comes from the direction with the most open water.
         Vector3 direction;
         var origin = Plugin.TsunamiFrom.Value;
-        if (origin == TsunamiOrigin.Random)
+        if (origin == TsunamiOrigin.Auto)
         {
             direction = World.MostWaterDirection(player, distance, -World.PlayerHeading());
         }

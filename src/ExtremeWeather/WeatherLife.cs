@@ -150,6 +150,9 @@ namespace ExtremeWeather
         }
     }
 
+    /// <summary>Where the player's view is from: no view, inside the craft, or outside it.</summary>
+    internal enum ViewKind { None, Cockpit, Exterior }
+
     /// <summary>
     /// Shared readings and graphics helpers for the whole-sky effects:
     /// the weather, the hour, Enviro's solar time, the cloud layer, the
