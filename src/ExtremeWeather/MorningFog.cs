@@ -184,8 +184,7 @@ namespace ExtremeWeather
             if (!Plugin.MorningFog.Value) return "Off";
             if (float.IsNaN(_hour)) return "No time of day";
             float dawn = _sunrise - DawnLead, end = _sunrise + HoldAfter + BurnOff;
-            if (_hour < dawn) return "Waiting for dawn (" + Sky.Clock(dawn) + ")";
-            if (!_rolled) return "Dawn";
+            if (!_rolled || _hour < dawn) return "Waiting for dawn (" + Sky.Clock(dawn) + ")";
             if (!_foggy) return "Not a foggy morning";
             if (_hour >= end) return "Burnt off";
             if (_banks.Count == 0) return "Foggy morning, but no low ground around you";
