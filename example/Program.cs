@@ -275,7 +275,12 @@ namespace ExtremeWeather.Example
             switch (verb)
             {
                 case "": case "#": break;
-                case "status": foreach (var row in Status()) output.WriteLine("  " + row); break;
+                case "status":
+                    foreach (var row in Status()) output.WriteLine("  " + row);
+                    // The game's own flight display: where the craft is and how fast it goes.
+                    if (Craft != null) output.WriteLine($"  (game) craft at {Craft.GlobalPosition}, {Body.linearVelocity.magnitude:F1} m/s, weather {Environment.WeatherValue:F2}, "
+                        + $"part health {string.Join("/", Parts.Select(p => p.Health.ToString("F0")))}, wheel grip {Wheel.LateralFrictionGrip:F2}/{OldWheel._frictionNormal:F2}");
+                    break;
                 case "wait": Wait(number); break;
                 case "weather": Environment.WeatherValue = number; break;
                 case "time": Environment.TimeOfDay = number; break;
@@ -288,6 +293,11 @@ namespace ExtremeWeather.Example
                 case "players":
                     Network.RemotePlayers.Clear();
                     for (int i = 0; i < (int)number; i++) Network.RemotePlayers.Add(new NetworkPlayer());
+                    break;
+                case "craft":
+                    var v = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(a => float.Parse(a, CultureInfo.InvariantCulture)).ToArray();
+                    Craft.GlobalPosition = new Vector3(v[0], v[1], v[2]);
+                    if (v.Length > 3) Body.linearVelocity = new Vector3(0f, 0f, v[3]);
                     break;
                 case "client": Network.NetworkManager.IsServerStarted = arg == "off"; break;
                 case "disable": Plugin.enabled = false; Send(Plugin, "OnDisable"); break;

@@ -22,7 +22,7 @@ namespace ExtremeWeather
         // HoldAfter after it, and is gone BurnOff hours later.
         private const float DawnLead = 1.5f, HoldAfter = 0.5f, BurnOff = 2f;
         private const float Radius = 6000f, Step = 500f, Ring = 800f;
-        private const int MaxBanks = 40;
+        private const int MaxBanks = 120;
 
         private GameObject _root;
         private Material _litMat, _shadeMat;
