@@ -230,8 +230,8 @@ namespace ExtremeWeather.Example
                 float solar = 0.5f + 0.5f * Mathf.Sin((Environment.TimeOfDay - 6f) / 12f * Mathf.PI);
                 EnviroManager.instance.solarTime = solar;
                 Environment.IsDarkOutside = solar < 0.45f;
-                EnviroManager.instance.VolumetricClouds.settingsLayer1.coverage = Mathf.Clamp(Environment.WeatherValue * 0.5f - 1f, -1f, 1f);
-                EnviroManager.instance.VolumetricClouds.settingsLayer1.density = 0.3f;
+                EnviroManager.instance.VolumetricClouds?.settingsLayer1.coverage = Mathf.Clamp(Environment.WeatherValue * 0.5f - 1f, -1f, 1f);
+                EnviroManager.instance.VolumetricClouds?.settingsLayer1.density = 0.3f;
                 if (Environment.enabled) Environment.Update(FrameTime, 1f / 3600f);
             }
             Send(Plugin, "Update");
@@ -287,7 +287,7 @@ namespace ExtremeWeather.Example
                 case "view":
                     Scene.Designer.Active = arg == "designer";
                     AudioMixing.IsInDesigner = arg == "designer";
-                    CameraManagerScript.Instance.Controller = arg == "cockpit" ? new CockpitCameraController() : new CameraController();
+                    CameraManagerScript.Instance.Controller = arg == "cockpit" ? new CockpitCameraController { IsCockpitAudio = 1f } : new CameraController();
                     AudioMixing.IsInCockpit = arg == "cockpit" ? 1f : 0f;
                     break;
                 case "players":
