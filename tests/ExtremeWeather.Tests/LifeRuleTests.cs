@@ -47,9 +47,10 @@ public class LifeRuleTests
         h.Environment.TimeOfDay = 12f;
         Assert.True(h.Press("Start Tornado"));
         Assert.StartsWith("Tornado storm, ~4.8 flashes/min", Lightning(0.5f));
-        Assert.StartsWith("Storm around you + tornado, ~10.8 flashes/min", Lightning(3f));
-        Assert.True(h.Press("Stop Tornado"));
         Assert.True(h.Press("Start Hurricane"));                           // forms 30 km away, 60 km radius
+        Assert.StartsWith("Tornado storm, ~10.8 flashes/min", Lightning(0.5f));
+        Assert.StartsWith("Storm around you + tornado, ~16.8 flashes/min", Lightning(3f));
+        Assert.True(h.Press("Stop Tornado"));
         Assert.StartsWith("Hurricane, ~6 flashes/min", Lightning(0.5f));
         Assert.StartsWith("Storm around you + hurricane, ~12 flashes/min", Lightning(3f));
         Plugin.HurricaneRadiusKm.Value = 15f;                               // 30 km is beyond 1.6 radii
@@ -92,7 +93,7 @@ public class LifeRuleTests
         var h = Flight.Fresh();
         Assert.Equal("6:30", Sky.Clock(6.5f));
         Assert.Equal("23:59", Sky.Clock(23.9999f));
-        Assert.Equal("1:15", Sky.Clock(25.25f));
+        Assert.Equal("1:15", Sky.Clock(25.26f));       // minutes cut, not rounded
         Assert.Equal("23:30", Sky.Clock(-0.5f));
         float Read(float hour, float solar)
         {
@@ -101,11 +102,19 @@ public class LifeRuleTests
             return Sky.SunriseHour;
         }
         Read(7f, 0.45f);
+        Read(7.05f, -1f);                           // no solar time: the last reading stays
         Assert.Equal(7.1f, Read(7.1f, 0.52f), 4);   // upward across 0.5 with a steady clock
+        Read(7.2f, 0.45f);
+        h.Leave();
+        h.Fly();
+        Assert.Equal(7.1f, Read(7.3f, 0.55f), 4);   // a new flight: no reading from the last one
         Read(8f, 0.45f);
         Assert.Equal(7.1f, Read(8.5f, 0.55f), 4);   // the clock jumped half an hour: not a sunrise
         Read(9f, 0.6f);
-        Assert.Equal(7.1f, Read(9.1f, 0.4f), 4);    // downward
+        Assert.Equal(7.1f, Read(9.1f, 0.55f), 4);   // already past 0.5
+        Assert.Equal(7.1f, Read(9.2f, 0.4f), 4);    // downward
+        Read(1.4f, 0.45f);
+        Assert.Equal(7.1f, Read(1.5f, 0.55f), 4);   // before 2:00
         Read(12.9f, 0.45f);
         Assert.Equal(7.1f, Read(13f, 0.55f), 4);    // afternoon
         // Back to the start's sunrise at 6:00, through its own frames.
@@ -124,6 +133,7 @@ public class LifeRuleTests
             Assert.True(Session.IsHost);
             Assert.True(Session.HostAlone);
             h.Network.NetworkManager.IsServerStarted = false;
+            Assert.True(Session.IsHost);                            // decided once per frame
             h.Frame();
             Assert.False(Session.IsHost);
             Assert.True(Session.OthersPresent);
@@ -217,19 +227,20 @@ public class LifeRuleTests
         try
         {
             var skipped = Patching.PatchAll(harmony, typeof(LifeRuleTests).Assembly);
-            Assert.Contains(typeof(OutgrownPatch), skipped);
-            Assert.DoesNotContain(typeof(WorkingPatch), skipped);
+            Assert.Equal(new[] { typeof(OutgrownPatch) }, skipped);
             Assert.Equal(2, Patched());
             Assert.True(Flight.Logged("Patch OutgrownPatch skipped (the game may have changed; that part stays off)"));
         }
         finally { harmony.UnpatchAll(harmony.Id); }
     }
 
+    private static bool OggPage(byte[] data, int i) => data[i] == 'O' && data[i + 1] == 'g' && data[i + 2] == 'g' && data[i + 3] == 'S';
+
     // The length an Ogg Vorbis file states: its last page's granule position over the sample rate.
     private static float OggLength(byte[] data)
     {
         int last = data.Length - 4;
-        while (!(data[last] == 'O' && data[last + 1] == 'g' && data[last + 2] == 'g' && data[last + 3] == 'S')) last--;
+        while (!OggPage(data, last)) last--;
         int body = 27 + data[26];   // the first page: header, segment table, then the identification packet
         return BitConverter.ToInt64(data, last + 6) / (float)BitConverter.ToUInt32(data, body + 12);
     }
@@ -244,7 +255,9 @@ public class LifeRuleTests
             var request = OggClips.Begin(path, out why);
             if (request == null) return null;
             request.SendWebRequest();
-            return OggClips.End(request, path, "clip", out why);
+            var clip = OggClips.End(request, path, "clip", out why);
+            Assert.Null(request.downloadHandler);                       // End disposed of it
+            return clip;
         }
         string missing = Path.Combine(dir, "missing.ogg");
         Assert.Null(OggClips.Begin(missing, out string why));
@@ -253,13 +266,21 @@ public class LifeRuleTests
         string broken = Path.Combine(Flight.ConfigDir, "broken.ogg");
         File.WriteAllBytes(broken, File.ReadAllBytes(Path.Combine(dir, "thunder_far_1.ogg")).Take(300).ToArray());
         Assert.Null(Load(broken, out why));
-        Assert.StartsWith("Couldn't load " + broken + ": ", why);
+        Assert.StartsWith("Couldn't load " + broken + ": Error decoding", why);
 
         string good = Path.Combine(dir, "thunder_near_2.ogg");
+        byte[] data = File.ReadAllBytes(good);
+        // The headers alone, up to the first page with a granule position: sound, but no audio.
+        int audio = 4;
+        while (!(OggPage(data, audio) && BitConverter.ToInt64(data, audio + 6) > 0)) audio++;
+        File.WriteAllBytes(broken, data.Take(audio).ToArray());
+        Assert.Null(Load(broken, out why));
+        Assert.Equal("Couldn't load " + broken + ": no audio in the file", why);
+
         var clip = Load(good, out why);
         Assert.Null(why);
         Assert.Equal("clip", clip.name);
-        Assert.Equal(OggLength(File.ReadAllBytes(good)), clip.length, 2);
+        Assert.Equal(OggLength(data), clip.length, 2);
     }
 
     [Fact]
@@ -292,6 +313,10 @@ public class LifeRuleTests
         Assert.True(World.IsLand(6000f, 0f));                         // a hill to the east
         Assert.Equal(Host.Height(6000f, 0f), World.GroundOrSea(6000f, 0f));
         Assert.InRange(World.GroundOrSea(6000f, 0f), 500f, 900f);
+        var world = Assets.Scripts.GameWorld.Instance;
+        world.FloatingOriginSeaLevel = 1000f;                        // a sea over the hill
+        try { Assert.False(World.IsLand(6000f, 0f)); Assert.Equal(1000f, World.GroundOrSea(6000f, 0f)); }
+        finally { world.FloatingOriginSeaLevel = 0f; }
 
         // From the coast: every sample along the answer is sea, the preferred way among equals.
         var coast = new Vector3(-2800f, 0f, 0f);
@@ -338,7 +363,7 @@ public class LifeRuleTests
             return int.Parse(row.Split(' ')[1]);
         }
         int light = Banks(FogAmount.Light), normal = Banks(FogAmount.Normal), heavy = Banks(FogAmount.Heavy);
-        Assert.True(0 < light && light < normal && normal < heavy, $"{light} {normal} {heavy}");
+        Assert.Equal((27, 68, 118), (light, normal, heavy));        // on the start's terrain round (0, 0)
 
         // Burn-off: thinner after the hold past sunrise, gone 2.5 h after it.
         At(h, 5.5f, 25f);
@@ -347,8 +372,8 @@ public class LifeRuleTests
         Assert.StartsWith("Burning off (", Flight.Row("Morning fog"));
         Assert.EndsWith("gone by 8:30", Flight.Row("Morning fog"));
         int thinning = Percent();
-        At(h, 8f, 15f);
-        Assert.InRange(Percent(), 1, thinning - 1);
+        At(h, 8f, 5f);
+        Assert.InRange(Percent(), thinning - 26, thinning - 24);      // thins toward 16 % at 5 % a second
         At(h, 8.6f);
         Assert.Equal("Burnt off", Flight.Row("Morning fog"));
 
