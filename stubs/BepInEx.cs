@@ -28,7 +28,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -37,7 +36,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
@@ -61,10 +60,9 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0]; }
+        { Description = description ?? ""; AcceptableValues = acceptableValues; }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -217,17 +215,13 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger
     {
         // Every line logged so far, as written to the console; lock it while reading from another thread.
         public static readonly List<string> Lines = new List<string>();
-        // Raised for each message: level, source name, message.
-        public static event Action<LogLevel, string, string> MessageLogged;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
@@ -236,7 +230,6 @@ namespace BepInEx.Logging
             string message = data?.ToString() ?? "", line = $"[{level,-7}:{source,10}] {message}";
             lock (Lines) Lines.Add(line);
             Console.WriteLine(line);
-            MessageLogged?.Invoke(level, source, message);
         }
     }
 }

@@ -89,7 +89,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
 
@@ -583,7 +582,7 @@ namespace UnityEngine
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
         readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        readonly Dictionary<int, Vector2> offsets = new Dictionary<int, Vector2>(), scales = new Dictionary<int, Vector2>();
+        readonly Dictionary<int, Vector2> offsets = new Dictionary<int, Vector2>();
         readonly HashSet<string> keywords = new HashSet<string>();
         readonly Dictionary<string, string> tags = new Dictionary<string, string>();
         int queue = -1;
@@ -593,7 +592,7 @@ namespace UnityEngine
             shader = source.shader; name = source.name; queue = source.queue;
             floats = new Dictionary<int, float>(source.floats); vectors = new Dictionary<int, Vector4>(source.vectors);
             textures = new Dictionary<int, Texture>(source.textures); offsets = new Dictionary<int, Vector2>(source.offsets);
-            scales = new Dictionary<int, Vector2>(source.scales); keywords = new HashSet<string>(source.keywords); tags = new Dictionary<string, string>(source.tags);
+            keywords = new HashSet<string>(source.keywords); tags = new Dictionary<string, string>(source.tags);
         }
         public Shader shader { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
@@ -620,12 +619,9 @@ namespace UnityEngine
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
         public void SetTextureOffset(string n, Vector2 o) => offsets[Id(n)] = o;
         public Vector2 GetTextureOffset(string n) => offsets.TryGetValue(Id(n), out var o) ? o : Vector2.zero;
-        public void SetTextureScale(string n, Vector2 s) => scales[Id(n)] = s;
-        public Vector2 GetTextureScale(string n) => scales.TryGetValue(Id(n), out var s) ? s : new Vector2(1, 1);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); keywords.UnionWith(value); } }
         public void SetOverrideTag(string tag, string value) { if (string.IsNullOrEmpty(value)) tags.Remove(tag); else tags[tag] = value; }
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
@@ -786,7 +782,6 @@ namespace UnityEngine
         Material[] mats = new Material[0];
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(mats); }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -825,7 +820,6 @@ namespace UnityEngine
     {
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f);
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300;
@@ -878,10 +872,7 @@ namespace UnityEngine
     {
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         static readonly string[] table = names.Concat(Enumerable.Repeat("", 32 - names.Length)).ToArray();
-        // Host: names a layer.
-        public static void SetLayerName(int layer, string name) => table[layer] = name ?? "";
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? table[layer] : "";
-        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(table, name);
     }
 
     public static class SystemInfo
@@ -934,9 +925,8 @@ namespace UnityEngine.Rendering
 
     public static class RenderPipelineManager
     {
-        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        // Host: raises beginCameraRendering for a camera (the engine stand-in never renders).
-        public static void BeginCameraRendering(Camera camera) => beginCameraRendering?.Invoke(new ScriptableRenderContext(), camera);
+        // The engine stand-in never renders, so no camera ever begins rendering.
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering { add { } remove { } }
     }
 
     // Order-2 real spherical harmonics, nine coefficients per colour channel (Unity's order).

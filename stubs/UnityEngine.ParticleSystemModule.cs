@@ -220,7 +220,6 @@ namespace UnityEngine
         }
 
         public int particleCount { get { Advance(); return deaths.Count; } }
-        public bool isEmitting => emitting;
         public bool isPlaying => emitting || particleCount > 0;
 
         public void Emit(int count) => Emit(default, count);

@@ -23,6 +23,9 @@ namespace ExtremeWeather
         private const float DawnLead = 1.5f, HoldAfter = 0.5f, BurnOff = 2f;
         private const float Radius = 6000f, Step = 500f, Ring = 800f;
         private const int MaxBanks = 120;
+        // Per amount (Light, Normal, Heavy): how far a valley lies below its surroundings, how high
+        // above the sea coastal lowland reaches, and how many of the 8 ring points round an inlet are land.
+        private static readonly (float depth, float lowland, int inlet)[] Levels = { (60f, 0f, 6), (25f, 30f, 4), (8f, 80f, 3) };
 
         private GameObject _root;
         private Material _litMat, _shadeMat;
@@ -34,6 +37,9 @@ namespace ExtremeWeather
         private float _density;
         private float _hour = float.NaN, _sunrise = 6f;
 
+        private float Dawn => _sunrise - DawnLead;
+        private float End => _sunrise + HoldAfter + BurnOff;
+
         public void LateUpdate(float dt)
         {
             if (!Plugin.MorningFog.Value) { Clear(); return; }
@@ -41,7 +47,7 @@ namespace ExtremeWeather
             _sunrise = Sky.SunriseHour;
             if (float.IsNaN(_hour)) { Clear(); return; }
 
-            float dawn = _sunrise - DawnLead, end = _sunrise + HoldAfter + BurnOff;
+            float dawn = Dawn, end = End;
             // Night before dawn: the next morning gets a roll of its own.
             if (_hour < dawn) { _rolled = false; Clear(); return; }
             if (_hour >= end) { Clear(); return; }
@@ -112,9 +118,7 @@ namespace ExtremeWeather
         private static List<Bank> FindBanks(Vector3 center, FogAmount amount)
         {
             // Light: deep valleys and sheltered inlets only; Heavy: nearly all low ground.
-            float minDepth = amount == FogAmount.Light ? 60f : amount == FogAmount.Normal ? 25f : 8f;
-            float lowland = amount == FogAmount.Light ? 0f : amount == FogAmount.Normal ? 30f : 80f;
-            int inlet = amount == FogAmount.Light ? 6 : amount == FogAmount.Normal ? 4 : 3;
+            var (minDepth, lowland, inlet) = Levels[(int)amount];
             float sea = World.SeaLevel;
             var found = new List<Bank>();
             int n = Mathf.FloorToInt(Radius / Step);
@@ -183,7 +187,7 @@ namespace ExtremeWeather
         {
             if (!Plugin.MorningFog.Value) return "Off";
             if (float.IsNaN(_hour)) return "No time of day";
-            float dawn = _sunrise - DawnLead, end = _sunrise + HoldAfter + BurnOff;
+            float dawn = Dawn, end = End;
             if (!_rolled || _hour < dawn) return "Waiting for dawn (" + Sky.Clock(dawn) + ")";
             if (!_foggy) return "Not a foggy morning";
             if (_hour >= end) return "Burnt off";

@@ -101,8 +101,8 @@ namespace ExtremeWeather
         public static Vector3 MostWaterDirection(Vector3 from, float distance, Vector3 preferred)
         {
             const int Bearings = 24, Samples = 12;
-            preferred.y = 0f;
-            Vector3 best = preferred.sqrMagnitude > 1e-6f ? preferred.normalized : Vector3.forward;
+            // The first bearing always replaces these.
+            Vector3 best = Vector3.forward;
             int bestWater = -1;
             float bestDot = -2f;
             for (int i = 0; i < Bearings; i++)
