@@ -206,7 +206,7 @@ namespace ExtremeWeather.Example
             bool inside = CameraManagerScript.Instance.Controller is CockpitCameraController;
             Camera.transform.position = Craft.transform.position + (inside ? Vector3.zero : new Vector3(0f, 5f, -25f));
             Craft.Velocity = Body.linearVelocity;
-            Craft.WindVelocity = Scene.WindManager.WindVelocity;
+            Craft.WindVelocity = WindQueryManager.Instance.GetWindVelocity(Craft.transform.position);
             WaterRenderer.Instance.ViewerHeightAboveWater = Camera.transform.position.y - GameWorld.Instance.FloatingOriginSeaLevel;
         }
 

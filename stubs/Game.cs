@@ -217,5 +217,9 @@ namespace Assets.Scripts.Environment.Wind
     {
         public static WindQueryManager Instance;
         public bool EnableTurbulence;
+
+        // The game's wind query: the wind velocity at a local point, which is the flight's ambient wind.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Vector3 GetWindVelocity(Vector3 position) => Flight.FlightSceneScript.Instance?.WindManager.WindVelocity ?? Vector3.zero;
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ExtremeWeather
@@ -192,6 +194,31 @@ namespace ExtremeWeather
 			float hz = dir.x * sin + dir.z * cos;
 			float up = jitter * 0.15f * mag;
 			return new Vector3(hx * mag, up, hz * mag);
+		}
+
+		// Adds the fields to the game's wind query, so the craft feels them as the game's own wind.
+		[HarmonyPatch]
+		private static class WindQueryPatch
+		{
+			private static MethodBase TargetMethod()
+			{
+				return AccessTools.Method("Assets.Scripts.Environment.Wind.WindQueryManager:GetWindVelocity", new[] { typeof(Vector3) });
+			}
+
+			private static void Postfix(Vector3 __0, ref Vector3 __result)
+			{
+				try
+				{
+					if (Active)
+					{
+						__result += Evaluate(World.ToAbsolute(__0));
+					}
+				}
+				catch (System.Exception e)
+				{
+					LogOnce(e);
+				}
+			}
 		}
 
 		internal static void LogOnce(System.Exception e)

@@ -50,6 +50,7 @@ public class JobTests
         Assert.Equal(0.7f, h.Wheel.LateralFrictionGrip, 3);
         Assert.Equal(0.7f, h.OldWheel._frictionNormal, 3);
         Assert.InRange(World.Flat(WindField.Evaluate(World.PlayerPosition)), 18f * 0.55f, 18f * 1.45f);
+        Assert.True(World.Flat(h.Craft.WindVelocity) > 9f);             // the craft feels it through the game's wind
         Assert.True(h.Weather.fogOverride.fogDensity > 0.05f);        // whiteout toward HeavyFog
         Assert.True(h.Press("Stop Blizzard"));
         h.Wait(60f);
@@ -71,7 +72,9 @@ public class JobTests
         h.Craft.GlobalPosition = tornado.Base + Vector3.up * 30f;
         h.Wait(3f);
         Assert.True(h.Parts.All(p => p.Health < 100f));
-        Assert.True(World.Flat(WindField.Evaluate(tornado.Base + new Vector3(200f, 30f, 0f))) > 40f);
+        h.Craft.GlobalPosition = tornado.Base + new Vector3(200f, 30f, 0f);
+        h.Frame();
+        Assert.True(World.Flat(h.Craft.WindVelocity) > 40f);
         Assert.True(h.Press("Stop Tornado"));
         h.Wait(30f);
         Assert.False(Flight.HasRow("Tornado"));

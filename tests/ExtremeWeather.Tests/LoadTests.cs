@@ -9,7 +9,7 @@ public class LoadTests
     public void LoadBindsSettingsMovesTheOldFogChancePatchesAndLoadsSounds()
     {
         Flight.Fresh();
-        Assert.Contains(Flight.LoadLog, l => l.Contains("Patched 2 game methods."));
+        Assert.Contains(Flight.LoadLog, l => l.Contains("Patched 3 game methods."));
         Assert.Contains(Flight.LoadLog, l => l.Contains("Weather sounds: 13 loaded."));
         Assert.Contains(Flight.LoadLog, l => l.Contains("Extreme Weather 0.5.6 loaded."));
         Assert.Equal(0.3f, Flight.LoadedFogChance, 3);
