@@ -279,7 +279,9 @@ namespace ExtremeWeather.Example
                     foreach (var row in Status()) output.WriteLine("  " + row);
                     // The game's own flight display: where the craft is and how fast it goes.
                     if (Craft != null) output.WriteLine($"  (game) craft at {Craft.GlobalPosition}, {Body.linearVelocity.magnitude:F1} m/s, weather {Environment.WeatherValue:F2}, "
-                        + $"part health {string.Join("/", Parts.Select(p => p.Health.ToString("F0")))}, wheel grip {Wheel.LateralFrictionGrip:F2}/{OldWheel._frictionNormal:F2}");
+                        + $"part health {string.Join("/", Parts.Select(p => p.Health.ToString("F0")))}, wheel grip {Wheel.LateralFrictionGrip:F2}/{OldWheel._frictionNormal:F2}, "
+                        + $"fog density {EnviroManager.instance.Weather.targetWeatherType.fogOverride.fogDensity:0.###}, "
+                        + $"fog end {EnviroManager.instance.Weather.targetWeatherType.fogOverride.unityFogEndDistance:F0} m");
                     break;
                 case "wait": Wait(number); break;
                 case "weather": Environment.WeatherValue = number; break;

@@ -1,5 +1,5 @@
 // Stand-in for the Enviro sky system (namespace Enviro): the manager, its weather, lightning and volumetric cloud
-// modules and the weather types' fog overrides; plain data the host fills.
+// modules and the weather types' fog overrides; plain data the host fills, with each type's stock fog kept.
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -34,12 +34,22 @@ namespace Enviro
     public class EnviroWeatherType : Object
     {
         public EnviroFogOverride fogOverride = new EnviroFogOverride();
+        private EnviroFogOverride _stockFog;
+
+        // Writes this frame's fog from the stock values, kept from the first call, before anyone blends onto them.
+        internal void SetStockFog()
+        {
+            _stockFog ??= (EnviroFogOverride)fogOverride.MemberwiseCopy();
+            foreach (var field in typeof(EnviroFogOverride).GetFields()) field.SetValue(fogOverride, field.GetValue(_stockFog));
+        }
     }
 
     public class EnviroFogOverride
     {
         public float fogDensity, fogHeightFalloff, fogHeight, fogHeightFalloff2, fogHeight2, extinction, scattering,
             fogColorBlend, unityFogDensity, unityFogStartDistance, unityFogEndDistance;
+
+        internal object MemberwiseCopy() => MemberwiseClone();
     }
 
     public class EnviroLightningModule

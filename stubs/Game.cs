@@ -196,9 +196,14 @@ namespace Assets.Scripts.Environment
         public bool IsDarkOutside { get; set; }
         public Light Light { get; set; }               // the sun
 
-        // The game's per-frame environment step: the clock runs on by hoursPerSecond of game time.
+        // The game's per-frame environment step: the clock runs on by hoursPerSecond of game time, and the
+        // current weather type's fog is set afresh from its stock values.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update(float deltaTime, float hoursPerSecond) => TimeOfDay = Mathf.Repeat(TimeOfDay + deltaTime * hoursPerSecond, 24f);
+        public void Update(float deltaTime, float hoursPerSecond)
+        {
+            TimeOfDay = Mathf.Repeat(TimeOfDay + deltaTime * hoursPerSecond, 24f);
+            Enviro.EnviroManager.instance?.Weather?.targetWeatherType?.SetStockFog();
+        }
 
         // Leaving the level: the environment stops.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -227,11 +227,17 @@ public class JobTests
         h.Environment.Light.intensity = 1.2f;
         Assert.True(h.Press("Start Tornado"));
         Assert.True(h.Press("Start Blizzard"));
-        h.Wait(30f);
+        h.Wait(5f);
         var fog = h.Weather.fogOverride;
+        Assert.InRange(fog.fogDensity, 0.02f, 0.3f);                   // building from the stock 0.01 toward 0.6
+        h.Wait(25f);
         Assert.InRange(fog.fogDensity, 0.3f, 0.6f);
         Assert.InRange(fog.unityFogEndDistance, 300f, 4000f);
         Assert.InRange(h.Environment.Light.intensity, 1.2f * 0.7f, 1.2f * 0.8f);
+        Assert.True(h.Press("Stop All"));
+        h.Wait(120f);
+        Assert.Equal(0.01f, fog.fogDensity);                            // lifted back to the stock fog
+        Assert.Equal(8000f, fog.unityFogEndDistance);
         var environment = h.Environment;
         h.Leave();
         Assert.Equal(0.5f, environment.WeatherValue);
