@@ -17,6 +17,9 @@ internal static class Atmosphere
     private static EnviroWeatherType _heavyFog = null;
     private static bool _searchedHeavyFog = false;
     private static bool _loggedFog = false;
+    // The weather type whose fog is blended, and its own fog values from before the first blend.
+    private static EnviroWeatherType _fogType = null;
+    private static EnviroFogOverride _stockFog = null;
 
     /// <summary>Fog up to 1, blended in gradually, so cloud otherwise invisible shows as such a wall.</summary>
     public static void RequestFog(float amount)
@@ -64,6 +67,7 @@ internal static class Atmosphere
     {
         _fog = _fogRequest = 0f;
         InsideFog = 0f;
+        RestoreFog();
         _tint = _tintAmountRequest = 0f;
         Fx.StormTint = Color.white;
         // Restored before the reference is dropped, so the sun gets its base values back.
@@ -103,14 +107,23 @@ internal static class Atmosphere
     private static void ApplyFog()
     {
         float strength = Mathf.Max(_fog, Mathf.Clamp01(InsideFog));
-        // Below 0.001 nothing is written, so clear weather leaves stock fog untouched.
-        if (strength <= 0.001f) return;
+        // Below 0.001 only the stock values are written back, so clear weather leaves stock fog as it was.
+        if (strength <= 0.001f) { RestoreFog(); return; }
         var manager = EnviroManager.instance;
         var type = (manager as EnviroManagerBase)?.Weather?.targetWeatherType;
         if (type == null || type.fogOverride == null) return;
 
-        // The fog override is live part of the stock weather type, not a fresh template. HeavyFog gives a
+        // The fog override is live part of the stock weather type, not a fresh template, so its values are
+        // kept before the first blend and each frame blends from them. HeavyFog gives a
         // near-zero-visibility curve and fog colour; we only blend toward those values.
+        if (type != _fogType)
+        {
+            RestoreFog();
+            _fogType = type;
+            _stockFog = new EnviroFogOverride();
+            CopyFog(type.fogOverride, _stockFog);
+        }
+        CopyFog(_stockFog, type.fogOverride);
         if (!_searchedHeavyFog)
         {
             // Searched once until the next Reset; a missing preset is not looked for again before
@@ -143,7 +156,7 @@ internal static class Atmosphere
         }
         else
         {
-            // Fallback: at strength 1, both densities become five times their current values and
+            // Fallback: at strength 1, both densities become five times their stock values and
             // the end distance is at most 1500 m.
             fog.fogDensity *= 1f + 4f * strength;
             fog.unityFogDensity *= 1f + 4f * strength;
@@ -154,6 +167,19 @@ internal static class Atmosphere
             _loggedFog = true;
             Plugin.Log.LogInfo($"Fog applied: density {fog.fogDensity:0.####}, unity fog {fog.unityFogDensity:0.####}, end {fog.unityFogEndDistance:F0} m.");
         }
+    }
+
+    /// <summary>Writes the kept stock fog back into its weather type and lets it go.</summary>
+    private static void RestoreFog()
+    {
+        if (_stockFog != null && _fogType && _fogType.fogOverride != null) CopyFog(_stockFog, _fogType.fogOverride);
+        _fogType = null;
+        _stockFog = null;
+    }
+
+    private static void CopyFog(EnviroFogOverride from, EnviroFogOverride to)
+    {
+        foreach (var field in typeof(EnviroFogOverride).GetFields()) field.SetValue(to, field.GetValue(from));
     }
 
     #region Light

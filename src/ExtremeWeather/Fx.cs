@@ -439,7 +439,7 @@ namespace ExtremeWeather
 
         /// <summary>Create a particle system under a parent, with the given material and everything else
         /// zeroed.</summary>
-        public static ParticleSystem NewParticles(string name, Transform parent, Material material, int maxParticles, bool localSpace = false, bool world = false)
+        public static ParticleSystem NewParticles(string name, Transform parent, Material material, int maxParticles, bool localSpace = false)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -451,7 +451,7 @@ namespace ExtremeWeather
             main.playOnAwake = false;
             // Unity needs at least one particle.
             main.maxParticles = Mathf.Max(1, maxParticles);
-            main.simulationSpace = localSpace && !world ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World;
+            main.simulationSpace = localSpace ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World;
             // Hierarchy scaling lets the parent's scale size the effect.
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             main.startSpeed = 0f;

@@ -300,7 +300,7 @@ internal class HurricaneVisuals
     private ParticleSystem MakeSystem(string name, Material material, int max, float minLife, float maxLife, bool vertical)
     {
         // 50 particles of headroom above the target.
-        var ps = Fx.NewParticles(name, _spin, material, max + 50, world: true);
+        var ps = Fx.NewParticles(name, _spin, material, max + 50, localSpace: true);
         var main = ps.main;
         main.startLifetime = new ParticleSystem.MinMaxCurve(minLife, maxLife);
         main.startSize3D = vertical;

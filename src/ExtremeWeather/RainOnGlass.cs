@@ -1088,7 +1088,7 @@ namespace ExtremeWeather
                 // Close to the camera a drop covers much of the view, so
                 // fewer are made there.
                 float dist = Vector3.Distance(s.Matrix.MultiplyPoint3x4(local), camPos);
-                float onScreen = Mathf.Clamp01(3.5f / Mathf.Max(dist, 0.01f));
+                float onScreen = Mathf.Clamp01(dist / 3.5f);
                 // Within 3.5 m the chance falls with the square of distance: at 0.7 m it is 0.2²,
                 // or 4%.
                 spawnChance *= onScreen * onScreen;

@@ -54,6 +54,7 @@ namespace ExtremeWeather
                 if (World.IsLand(candidate.x, candidate.z))
                 {
                     position = candidate;
+                    bearing += offset;
                     break;
                 }
             }

@@ -305,9 +305,9 @@ namespace ExtremeWeather
                 float r = radius * Random.Range(0.5f, 0.95f);
                 float bend = _core * 0.4f * Mathf.Sin(z * Mathf.PI * 1.2f);
                 // This system sits under _root, not the scaled core, so the height uses _top in
-                // world units.
-                args.position = new Vector3(Mathf.Cos(sp) * r + bend, z * _top,
-                    Mathf.Sin(sp) * r);
+                // world units. The bend is turned with the core, so new puffs wrap the mesh.
+                args.position = new Vector3(Mathf.Cos(sp) * r, z * _top,
+                    Mathf.Sin(sp) * r) + _coreSpin.localRotation * new Vector3(bend, 0f, 0f);
                 args.velocity = new Vector3(0f, Random.Range(3f, 10f), 0f);
                 // Never below 35, so the narrow bottom still gets visible puffs.
                 args.startSize = Mathf.Max(1.6f * radius, 35f) * Random.Range(0.8f, 1.2f);

@@ -165,8 +165,14 @@ internal class Tsunami
         catch (Exception exception)
         {
             Plugin.Log.LogWarning($"Crest tsunami input failed ({exception.Message}); using the fallback wave mesh.");
-            // This removes the input if it was already added before the exception.
+            // This removes the input, its object, the material and the quad if they were already
+            // made before the exception.
+            var inputObject = _inputRenderer != null ? _inputRenderer.gameObject : null;
             CleanupCrest();
+            Fx.Destroy(inputObject);
+            Fx.Destroy(_material);
+            Fx.Destroy(_mesh);
+            _inputRenderer = null;
             UsingCrest = false;
         }
         if (!UsingCrest) BuildFallback();

@@ -94,6 +94,11 @@ public class JobTests
         Assert.True(Flight.HasRow("You are in the rain bands"));
         Assert.True(World.Flat(WindField.Evaluate(World.PlayerPosition)) > 5f);
         Assert.True(h.Environment.WeatherValue > 1f);
+        var clouds = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)
+            .Where(p => p.name is "Band Clouds" or "Rain Shafts" or "Eye Wall").ToList();
+        Assert.Equal(3, clouds.Count);
+        // Placed round the centre, so they follow the storm and turn with it.
+        Assert.All(clouds, p => Assert.Equal(ParticleSystemSimulationSpace.Local, p.main.simulationSpace));
         Assert.True(h.Press("Stop Hurricane"));
         h.Frame();
         Assert.Equal("Weakening", Flight.Row("Hurricane"));
@@ -251,7 +256,10 @@ public class JobTests
         h.Run("view cockpit", System.IO.TextWriter.Null);
         h.Environment.WeatherValue = 2.8f;
         h.Wait(10f);
-        Assert.Matches(@"^Raining hard on the glass, \d+ drops on 1 glass part$", Flight.Row("Rain on glass"));
+        var raining = System.Text.RegularExpressions.Regex.Match(Flight.Row("Rain on glass"), @"^Raining hard on the glass, (\d+) drops on 1 glass part$");
+        Assert.True(raining.Success);
+        // The pane is about a metre from the cockpit camera, where few drops are made (4% at 0.7 m).
+        Assert.InRange(int.Parse(raining.Groups[1].Value), 1, 150);
         h.Environment.WeatherValue = 0f;
         h.Wait(5f);
         Assert.StartsWith("Drying, ", Flight.Row("Rain on glass"));
