@@ -67,8 +67,8 @@ internal class Blizzard
         // the direction wanders slowly around where the wind came from
         float wander = (Mathf.PerlinNoise(_seed, Time.time * 0.01f) - 0.5f) * 50f;
         // +180 turns the bearing the wind comes from into the bearing it blows toward.
-        float degrees = (_fromDegrees + wander + 180f) * Mathf.Deg2Rad;
-        WindField.BlizzardDir = new Vector3(Mathf.Sin(degrees), 0f, Mathf.Cos(degrees));
+        float radians = (_fromDegrees + wander + 180f) * Mathf.Deg2Rad;
+        WindField.BlizzardDir = new Vector3(Mathf.Sin(radians), 0f, Mathf.Cos(radians));
         WindField.BlizzardSpeed = Plugin.BlizzardWind.Value * strength;
         WindField.BlizzardSeed = _seed;
         // Stays on through the whole ramp-down, until the ramp reaches exactly 0.
@@ -176,7 +176,7 @@ internal class Blizzard
                 flakeMat.name = "ExtremeWeather Blizzard Flakes";
                 puffMat.name = "ExtremeWeather Blizzard Drift";
 
-                Fx.CameraFade(puffMat, 4f, RampUpSeconds);
+                Fx.CameraFade(puffMat, 4f, 25f);
 
                 var bs = new BlizzardSnow
                 {
@@ -204,8 +204,7 @@ internal class Blizzard
         private void AddLayer(string name, Material material, Vector3 box, float share, float minLife, float maxLife, float minSize, float maxSize, float alpha, bool puffs)
         {
             // each layer's particle budget comes from its share
-            int max = MaxFor(share, puffs);
-            var ps = Fx.NewParticles(name, _root.transform, material, max);
+            var ps = Fx.NewParticles(name, _root.transform, material, MaxFor(share, puffs));
             var main = ps.main;
             main.startLifetime = new ParticleSystem.MinMaxCurve(minLife, maxLife);
             main.startSize = new ParticleSystem.MinMaxCurve(minSize, maxSize);

@@ -173,15 +173,15 @@ namespace ExtremeWeather
         {
             if (!_volumetric) return "Volumetric clouds are off (cloud quality), nothing to fly through";
             if (SkyShare <= 0.001f) return "No clouds";
-            float v = absolute.y;
+            float altitude = absolute.y;
             string cover = SkyShare.ToString("P0") + " cover";
             // Uses the same 15 m margin as the base fade in Vertical, so this branch and At agree.
-            if (v < _bottom - 15f) return "Below the cloud base (" + _bottom.ToString("N0") + " m, " + cover + ")";
+            if (altitude < _bottom - 15f) return "Below the cloud base (" + _bottom.ToString("N0") + " m, " + cover + ")";
             float m = At(absolute);
             if (m > 0.02f) return "Inside a cloud (" + m.ToString("P0") + " moisture, " + cover + ")";
             // Only reached at or above the base margin, so a zero profile here means above the top
             // fade.
-            if (Vertical(v) <= 0f) return "Above the clouds (" + cover + ")";
+            if (Vertical(altitude) <= 0f) return "Above the clouds (" + cover + ")";
             return "Clear air between clouds (" + cover + ")";
         }
     }

@@ -217,11 +217,11 @@ namespace ExtremeWeather
                             float strand = 0.5f + 0.25f * Mathf.Sin((u * 7f + v * 1.5f) * Mathf.PI * 2f)
                                         + 0.15f * Mathf.Sin((u * 19f - v * 2f) * Mathf.PI * 2f)
                                         + 0.1f * Mathf.Sin((u * 41f + v * 3f) * Mathf.PI * 2f);
-                            float vertical = Mathf.Clamp01(strand);
+                            float intensity = Mathf.Clamp01(strand);
                             // Brightness 200..255 and alpha 0.35..1, so strands never go fully
                             // transparent.
-                            byte b = (byte)(200f + 55f * vertical);
-                            byte alpha = (byte)(255f * (0.35f + 0.65f * vertical));
+                            byte b = (byte)(200f + 55f * intensity);
+                            byte alpha = (byte)(255f * (0.35f + 0.65f * intensity));
                             px[y * 128 + x] = new Color32(b, b, b, alpha);
                         }
                     t.SetPixels32(px);
@@ -307,7 +307,7 @@ namespace ExtremeWeather
                             float body = Mathf.Clamp01((ragged * 1.25f + 0.45f - r * 1.15f) * 2.2f);
                             body *= body;
                             // Darker toward the bottom rows, with a little noise variation.
-                            float shade = Mathf.Lerp(0.78f, 1f, (float)y / 128f)
+                            float shade = Mathf.Lerp(0.78f, 1f, y / 128f)
                                         * Mathf.Lerp(0.9f, 1.05f, ragged);
                             byte v = (byte)(255f * Mathf.Clamp01(shade));
                             px[y * 128 + x] = new Color32(v, v, v, (byte)(255f * body));
@@ -342,12 +342,12 @@ namespace ExtremeWeather
                             // 1/1.1..1/1.5.
                             float band = Mathf.Clamp01(1f - Mathf.Abs(u)
                                         * (1.1f + 0.4f * Mathf.PerlinNoise(v * 4f, 2.2f)));
-                            float with = band * band;
+                            float profile = band * band;
                             // Fade in at the bottom and out at the top.
                             float ends = World.SmoothStep(0f, 0.15f, v) * (1f - World.SmoothStep(0.8f, 1f, v));
                             // Holes scale alpha down to 0.6 at most, never to zero.
                             float holes = 0.6f + 0.4f * Mathf.PerlinNoise(x * 0.5f, v * 3f);
-                            float vis = with * ends * holes;
+                            float vis = profile * ends * holes;
                             // The colour is fixed; only alpha carries the shape.
                             px[y * 64 + x] = new Color32(225, 228, 232, (byte)(255f * Mathf.Clamp01(vis)));
                         }

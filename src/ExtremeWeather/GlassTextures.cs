@@ -28,7 +28,7 @@ internal static class GlassTextures
     }
 
     // Unions of overlapping circles give misshapen blobs.
-    private static readonly Circle[] Round = { new Circle(0f, 0f, 0.86f) };
+    private static readonly Circle[] Round = { new Circle(0f, 0f, RoundR) };
     private static readonly Circle[] BlobA = { new Circle(-0.22f, -0.12f, 0.6f), new Circle(0.30f, 0.18f, 0.5f), new Circle(0.05f, 0.42f, 0.32f) };
     private static readonly Circle[] BlobB = { new Circle(-0.30f, 0.15f, 0.48f), new Circle(0.25f, -0.1f, 0.58f), new Circle(-0.05f, -0.5f, 0.35f) };
 
@@ -236,10 +236,10 @@ internal static class GlassTextures
         alpha = (0.14f + 0.42f * barSoft) * (1f - World.SmoothStep(0.9f, 1f, ax));
 
         // The bead: brighter, with a little coverage of its own.
-        var tailDist = (u + 0.35f) / 0.12f;
-        var tail = MathF.Exp(-tailDist * tailDist);
-        shade = Mathf.Lerp(shade, 1f, tail * RunnerHeadR);
-        alpha = Mathf.Max(alpha, tail * 0.32f * (1f - World.SmoothStep(0.9f, 1f, ax)));
+        var beadDist = (u + 0.35f) / 0.12f;
+        var bead = MathF.Exp(-beadDist * beadDist);
+        shade = Mathf.Lerp(shade, 1f, bead * RunnerHeadR);
+        alpha = Mathf.Max(alpha, bead * 0.32f * (1f - World.SmoothStep(0.9f, 1f, ax)));
     }
 
     /// <summary>Pack the shade as grey rgb and the coverage as alpha (the drop's tint is applied in the shader).</summary>

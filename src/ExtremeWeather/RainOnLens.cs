@@ -63,9 +63,9 @@ namespace ExtremeWeather
             _misty = false;
             if (Plugin.CloudMoistureOn.Value)
             {
-                Camera cam0 = World.MainCamera;
-                float misty = cam0 != null ? 0.35f * Plugin.CloudMoistureAmount.Value
-                    * CloudMoisture.At(World.ToAbsolute(cam0.transform.position)) : 0f;
+                Camera cam = World.MainCamera;
+                float misty = cam != null ? 0.35f * Plugin.CloudMoistureAmount.Value
+                    * CloudMoisture.At(World.ToAbsolute(cam.transform.position)) : 0f;
                 // Mist wins only when it is stronger than the rain.
                 if (misty > target) { target = misty; _misty = misty > 0.01f; }
             }
@@ -152,7 +152,7 @@ namespace ExtremeWeather
             _airspeed = vel.magnitude;
             // The airflow direction and gravity, both in the camera's own frame.
             Vector3 wind = _airspeed > 0.5f ? t.InverseTransformDirection(vel / _airspeed) : Vector3.forward;
-            Vector3 airDir = t.InverseTransformDirection(Vector3.down);
+            Vector3 gravityDir = t.InverseTransformDirection(Vector3.down);
             // Example: 100 m/s gives 4. The cap of 25 is reached at 250 m/s.
             float drag = Mathf.Min(_airspeed / 50f * (_airspeed / 50f), 25f);   // quadratic in airspeed, capped
             // Full upward push once the flow's forward component in camera space reaches 0.5.
@@ -172,11 +172,11 @@ namespace ExtremeWeather
                 float apparentMag = apparent.magnitude;
                 // 1 when the rain comes straight at the lens, 0 when it passes side-on or from
                 // behind.
-                float cross = apparentMag > 0.1f ? Mathf.Clamp01(-Vector3.Dot(apparent / apparentMag, t.forward)) : 0f;
+                float headOn = apparentMag > 0.1f ? Mathf.Clamp01(-Vector3.Dot(apparent / apparentMag, t.forward)) : 0f;
                 // Example: wet 1, amount 1, still air gives 9 m/s apparent and 10 + 7.2 = 17.2.
-                // Side-on (cross 0) that is ×0.3, so 5.16 drops/s, and lens mode ×0.25 brings it
+                // Side-on (headOn 0) that is ×0.3, so 5.16 drops/s, and lens mode ×0.25 brings it
                 // to about 1.3/s. The speed term is capped at 160 m/s.
-                spawnRate = _wet * amount * (10f + 0.8f * Mathf.Min(apparentMag, 160f)) * (0.3f + 0.7f * cross);
+                spawnRate = _wet * amount * (10f + 0.8f * Mathf.Min(apparentMag, 160f)) * (0.3f + 0.7f * headOn);
                 if (lens) spawnRate *= .25f;
                 // The carry keeps fractional drops across frames, so low rates still spawn now and
                 // then.
@@ -186,7 +186,7 @@ namespace ExtremeWeather
                 // Fine mist droplets gathering at speed.
                 if (!lens && _airspeed > 35f)
                 {
-                    _mistCarry += _wet * amount * 70f * Mathf.Clamp01((_airspeed - 35f) / 60f) * (0.3f + 0.7f * cross) * dt;
+                    _mistCarry += _wet * amount * 70f * Mathf.Clamp01((_airspeed - 35f) / 60f) * (0.3f + 0.7f * headOn) * dt;
                     while (_mistCarry >= 1f) { _mistCarry--; Spawn(aspect, lens, true); }
                 }
             }
@@ -202,35 +202,35 @@ namespace ExtremeWeather
                 // The unit view direction through the drop's place on the plane.
                 Vector3 dir = new Vector3(d.Pos.x * tanHalf, d.Pos.y * tanHalf, 1f).normalized;
                 // Gravity along the glass at the drop's place on the lens.
-                Vector2 ax = Along(airDir, dir, tanHalf, out float downShare);
-                Vector2 accel = ax * downShare;
+                Vector2 gravityAlong = Along(gravityDir, dir, tanHalf, out float downShare);
+                Vector2 accel = gravityAlong * downShare;
                 // Airflow drag, plus an upward push when it blows into the lens.
                 if (drag > .01f)
                 {
-                    Vector2 bx = Along(-wind, dir, tanHalf, out float wShare);
-                    accel += (bx * wShare + new Vector2(0f, .35f * backwind)) * (drag * 1.6f);
+                    Vector2 windAlong = Along(-wind, dir, tanHalf, out float windShare);
+                    accel += (windAlong * windShare + new Vector2(0f, .35f * backwind)) * (drag * 1.6f);
                 }
-                float headwind = accel.magnitude;
+                float push = accel.magnitude;
                 // A drop starts running once the push beats its hold on the glass (weaker
                 // for bigger drops); once running it keeps going down to 70% of that.
                 float critical = .75f * Mathf.Sqrt(.016f / Mathf.Max(d.R, .001f));
                 if (lens) critical *= 1.3f;
                 // Hysteresis: a drop starts moving above the threshold and keeps running down to
                 // 70% of it, so it does not stutter at the boundary.
-                bool running = d.Running ? headwind > critical * .7f : headwind > critical;
+                bool running = d.Running ? push > critical * .7f : push > critical;
                 if (running)
                 {
                     d.Running = true;
                     // Measured from the 70% stop point, so the pull stays positive for as long as
                     // the drop runs. Bigger drops are pulled harder.
-                    float dragNow = (headwind - critical * .7f) * .45f * Mathf.Sqrt(Mathf.Max(d.R, .001f) / .013f);
-                    // When running, headwind is always above 0.7 × critical, which is positive, so
+                    float pull = (push - critical * .7f) * .45f * Mathf.Sqrt(Mathf.Max(d.R, .001f) / .013f);
+                    // When running, push is always above 0.7 × critical, which is positive, so
                     // this division is never by zero.
-                    Vector2 extra = accel / headwind;
+                    Vector2 pushDir = accel / push;
                     // The wobble fades as drag nears 1 and is gone at or above it.
                     float wobble = (Mathf.PerlinNoise(d.Seed, d.Age * 1.3f) - .5f) * 1.2f * (1f - Mathf.Clamp01(drag));
-                    Vector2 target = Rotate(extra, wobble) * Mathf.Min(dragNow, 6f);
-                    d.Vel = Vector2.MoveTowards(d.Vel, target, dt * (3f + dragNow * 6f));
+                    Vector2 target = Rotate(pushDir, wobble) * Mathf.Min(pull, 6f);
+                    d.Vel = Vector2.MoveTowards(d.Vel, target, dt * (3f + pull * 6f));
                 }
                 else
                 {
@@ -433,11 +433,11 @@ namespace ExtremeWeather
                 else Collapse(v);
 
                 // Droplet — swells briefly as it forms, stretches as it runs.
-                float push = 1f + .5f * (1f - Mathf.Clamp01(d.Age / .12f));
+                float swell = 1f + .5f * (1f - Mathf.Clamp01(d.Age / .12f));
                 float speed = d.Vel.magnitude;
                 // Stretch grows with speed up to 2.6×, reached at 3.2 units/s.
                 float stretch = 1f + Mathf.Min(speed * .5f, 1.6f);
-                float r = d.R * push;
+                float r = d.R * swell;
                 // A still drop gets a fixed tilt of up to ±0.3 rad taken from its seed.
                 Vector2 u = speed > .02f ? dir : Rotate(Vector2.up, (d.Seed % 1f - .5f) * .6f);
                 // Keeping the axis pointing up keeps the texture's lower rim, with its crescent,
@@ -509,37 +509,37 @@ namespace ExtremeWeather
                     // Droplet (left half)
                     float u = (x - (s / 2 - .5f)) / (s / 2f - 4f), v = (y - (s / 2 - .5f)) / (s / 2f - 4f);
                     float dr = Mathf.Sqrt(u * u + v * v);
-                    float twr = 0f, dsh = 0f;
+                    float dropAlpha = 0f, dropShade = 0f;
                     if (dr < 1f)
                     {
                         float rim = World.SmoothStep(.62f, 1f, dr);
-                        dsh = Mathf.Lerp(.95f, .38f, (v + 1f) * .5f) * (1f - rim * .75f);
-                        twr = (.3f + rim * .5f) * (1f - World.SmoothStep(.9f, 1f, dr));
+                        dropShade = Mathf.Lerp(.95f, .38f, (v + 1f) * .5f) * (1f - rim * .75f);
+                        dropAlpha = (.3f + rim * .5f) * (1f - World.SmoothStep(.9f, 1f, dr));
                         // Crescent along the lower rim
-                        float sh = World.SmoothStep(.5f, .78f, dr) * (1f - World.SmoothStep(.78f, .92f, dr)) * Mathf.Clamp01(-v * 1.4f);
-                        dsh += .45f * sh; twr += .2f * sh;
+                        float crescent = World.SmoothStep(.5f, .78f, dr) * (1f - World.SmoothStep(.78f, .92f, dr)) * Mathf.Clamp01(-v * 1.4f);
+                        dropShade += .45f * crescent; dropAlpha += .2f * crescent;
                         // Two highlights
                         float bl = 1f - World.SmoothStep(0f, .24f, Vector2.Distance(new Vector2(u, v), new Vector2(-.34f, .42f)));
                         float bs = 1f - World.SmoothStep(0f, .12f, Vector2.Distance(new Vector2(u, v), new Vector2(.3f, -.45f)));
-                        dsh = Mathf.Lerp(dsh, 1f, Mathf.Max(bl, bs * .6f));
-                        twr = Mathf.Max(twr, Mathf.Max(bl * .95f, bs * .5f));
+                        dropShade = Mathf.Lerp(dropShade, 1f, Mathf.Max(bl, bs * .6f));
+                        dropAlpha = Mathf.Max(dropAlpha, Mathf.Max(bl * .95f, bs * .5f));
                     }
-                    px[y * (s * 2) + x] = Pixel(dsh, twr);
+                    px[y * (s * 2) + x] = Pixel(dropShade, dropAlpha);
 
                     // Running water (right half): dash with soft edges, fading in along its length
                     float dx = (x - (s / 2 - .5f)) / (s / 2f - 6f), dy = y / (float)(s - 1);
-                    float dtw = 0f, dsh2 = 0f;
+                    float runAlpha = 0f, runShade = 0f;
                     if (Mathf.Abs(dx) < 1f)
                     {
                         float edge = World.SmoothStep(.55f, 1f, Mathf.Abs(dx));
                         float taper = World.SmoothStep(0f, .7f, dy);
-                        dtw = (.22f + .38f * edge) * (1f - World.SmoothStep(.85f, 1f, Mathf.Abs(dx))) * taper;
-                        dsh2 = Mathf.Lerp(.85f, .3f, edge);
-                        float blob = Mathf.Exp(-Mathf.Pow((dx + .35f) / .13f, 2f));
-                        dsh2 = Mathf.Lerp(dsh2, 1f, blob * .7f);
-                        dtw = Mathf.Max(dtw, blob * .55f * taper);
+                        runAlpha = (.22f + .38f * edge) * (1f - World.SmoothStep(.85f, 1f, Mathf.Abs(dx))) * taper;
+                        runShade = Mathf.Lerp(.85f, .3f, edge);
+                        float line = Mathf.Exp(-Mathf.Pow((dx + .35f) / .13f, 2f));
+                        runShade = Mathf.Lerp(runShade, 1f, line * .7f);
+                        runAlpha = Mathf.Max(runAlpha, line * .55f * taper);
                     }
-                    px[y * (s * 2) + s + x] = Pixel(dsh2, dtw);
+                    px[y * (s * 2) + s + x] = Pixel(runShade, runAlpha);
                 }
             }
             if (!Mathf.Approximately(opacity, 1f))

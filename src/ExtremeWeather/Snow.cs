@@ -264,8 +264,8 @@ namespace ExtremeWeather
             float targetAmount = Plugin.SnowAmount.Value;
             // The desired snow line, measured from sea level.
             float line = World.SeaLevel + Plugin.SnowLine.Value;
-            float components = 0f;
-            int applied = 0;
+            float lineSum = 0f;
+            int lineCount = 0;
 
             foreach (TerrainSnow t in _terrains)
             {
@@ -289,8 +289,8 @@ namespace ExtremeWeather
                     mat.SetVector(SnowRangeId, range);
                     // Sums the window heights of materials that have the property, for the average
                     // reported as CurrentSnowLine.
-                    components += range.x;
-                    applied++;
+                    lineSum += range.x;
+                    lineCount++;
                 }
             }
 
@@ -304,12 +304,12 @@ namespace ExtremeWeather
                 Shader.SetGlobalVector(GlobalRangeId, range);
                 // Under the global height keyword the global window replaces the per-material
                 // average rather than joining it.
-                components = range.x;
-                applied = 1;
+                lineSum = range.x;
+                lineCount = 1;
             }
 
             // NaN when no material or global window was written.
-            CurrentSnowLine = applied > 0 ? components / applied : float.NaN;
+            CurrentSnowLine = lineCount > 0 ? lineSum / lineCount : float.NaN;
             // Set even when no property was written, so the first zero-progress frame still
             // restores.
             _applied = true;

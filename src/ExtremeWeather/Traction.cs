@@ -20,7 +20,7 @@ namespace ExtremeWeather
         private sealed class GameWheel
         {
             /// <summary>The wheel controller on the craft.</summary>
-            public WheelController C;
+            public WheelController Controller;
             /// <summary>The longitudinal grip the craft handed it.</summary>
             public float BaseLong;
             /// <summary>The lateral grip the craft handed it.</summary>
@@ -35,7 +35,7 @@ namespace ExtremeWeather
         private sealed class OldWheel
         {
             /// <summary>The wheel collider.</summary>
-            public ResizableWheelCollider C;
+            public ResizableWheelCollider Collider;
             /// <summary>The normal friction the craft handed it.</summary>
             public float BaseNormal;
             /// <summary>The offroad friction the craft handed it.</summary>
@@ -114,28 +114,28 @@ namespace ExtremeWeather
                 {
                     // Unity's == null is also true for destroyed components, so wheels removed
                     // since the last scan are skipped.
-                    if (w.C == null) continue;
-                    float long_ = w.C.LongitudinalFrictionGrip, lat = w.C.LateralFrictionGrip;
+                    if (w.Controller == null) continue;
+                    float long_ = w.Controller.LongitudinalFrictionGrip, lat = w.Controller.LateralFrictionGrip;
                     // Only trust the craft's value as the new base if the craft changed it, not us.
                     if (!Mathf.Approximately(long_, w.WrittenLong)) w.BaseLong = long_;
                     if (!Mathf.Approximately(lat, w.WrittenLat)) w.BaseLat = lat;
-                    w.C.LongitudinalFrictionGrip = w.BaseLong * factor;
-                    w.C.LateralFrictionGrip = w.BaseLat * factor;
+                    w.Controller.LongitudinalFrictionGrip = w.BaseLong * factor;
+                    w.Controller.LateralFrictionGrip = w.BaseLat * factor;
                     // Read back rather than storing the product, so the next comparison uses
                     // whatever the controller actually kept.
-                    w.WrittenLong = w.C.LongitudinalFrictionGrip;
-                    w.WrittenLat = w.C.LateralFrictionGrip;
+                    w.WrittenLong = w.Controller.LongitudinalFrictionGrip;
+                    w.WrittenLat = w.Controller.LateralFrictionGrip;
                 }
                 foreach (OldWheel w in _oldWheels.Values)
                 {
-                    if (w.C == null) continue;
-                    float normal = w.C._frictionNormal, offroad = w.C._frictionOffroad;
+                    if (w.Collider == null) continue;
+                    float normal = w.Collider._frictionNormal, offroad = w.Collider._frictionOffroad;
                     if (!Mathf.Approximately(normal, w.WrittenNormal)) w.BaseNormal = normal;
                     if (!Mathf.Approximately(offroad, w.WrittenOffroad)) w.BaseOffroad = offroad;
                     // These are plain fields, so the product itself is both written and
                     // remembered.
-                    w.C._frictionNormal = w.WrittenNormal = w.BaseNormal * factor;
-                    w.C._frictionOffroad = w.WrittenOffroad = w.BaseOffroad * factor;
+                    w.Collider._frictionNormal = w.WrittenNormal = w.BaseNormal * factor;
+                    w.Collider._frictionOffroad = w.WrittenOffroad = w.BaseOffroad * factor;
                 }
             }
             catch (Exception ex)
@@ -173,7 +173,7 @@ namespace ExtremeWeather
                     // craft's own and adopts it as the base.
                     _wheels[id] = new GameWheel
                     {
-                        C = c,
+                        Controller = c,
                         BaseLong = c.LongitudinalFrictionGrip,
                         BaseLat = c.LateralFrictionGrip,
                         WrittenLong = float.NaN,
@@ -210,7 +210,7 @@ namespace ExtremeWeather
                     {
                         _oldWheels[id] = new OldWheel
                         {
-                            C = c,
+                            Collider = c,
                             BaseNormal = c._frictionNormal,
                             BaseOffroad = c._frictionOffroad,
                             WrittenNormal = float.NaN,
@@ -244,11 +244,11 @@ namespace ExtremeWeather
             {
                 try
                 {
-                    if (w.C == null) continue;
+                    if (w.Controller == null) continue;
                     // Write the base back only while the value still matches our last write. An
                     // equal value is taken to be ours.
-                    if (Mathf.Approximately(w.C.LongitudinalFrictionGrip, w.WrittenLong)) w.C.LongitudinalFrictionGrip = w.BaseLong;
-                    if (Mathf.Approximately(w.C.LateralFrictionGrip, w.WrittenLat)) w.C.LateralFrictionGrip = w.BaseLat;
+                    if (Mathf.Approximately(w.Controller.LongitudinalFrictionGrip, w.WrittenLong)) w.Controller.LongitudinalFrictionGrip = w.BaseLong;
+                    if (Mathf.Approximately(w.Controller.LateralFrictionGrip, w.WrittenLat)) w.Controller.LateralFrictionGrip = w.BaseLat;
                 }
                 catch (Exception) { }
             }
@@ -256,9 +256,9 @@ namespace ExtremeWeather
             {
                 try
                 {
-                    if (w.C == null) continue;
-                    if (Mathf.Approximately(w.C._frictionNormal, w.WrittenNormal)) w.C._frictionNormal = w.BaseNormal;
-                    if (Mathf.Approximately(w.C._frictionOffroad, w.WrittenOffroad)) w.C._frictionOffroad = w.BaseOffroad;
+                    if (w.Collider == null) continue;
+                    if (Mathf.Approximately(w.Collider._frictionNormal, w.WrittenNormal)) w.Collider._frictionNormal = w.BaseNormal;
+                    if (Mathf.Approximately(w.Collider._frictionOffroad, w.WrittenOffroad)) w.Collider._frictionOffroad = w.BaseOffroad;
                 }
                 catch (Exception) { }
             }
