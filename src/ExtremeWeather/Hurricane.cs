@@ -342,11 +342,11 @@ internal class HurricaneVisuals
     {
         var lo = _eye * 1.7f; // all arms coil from just outside the eye wall
         // One of four starting angles: 0°, 90°, 180° or 270°.
-        var a0 = (float)Random.Range(0, Arms) * Mathf.PI * 2f / Arms;
+        var a0 = Random.Range(0, Arms) * Mathf.PI * 2f / Arms;
         r = Random.Range(lo, _radius);
         // The angle is ln(r / lo) / 0.3. One full turn is reached at r ≈ 6.6 × lo.
-        var outer = Mathf.Log(r / lo) / SpiralB; // how far round this arm's coil has turned at radius r
-        var ang = a0 - outer;
+        var coil = Mathf.Log(r / lo) / SpiralB; // how far round this arm's coil has turned at radius r
+        var ang = a0 - coil;
         var point = new Vector3(Mathf.Cos(ang) * r, 0f, Mathf.Sin(ang) * r);
         // Tangent along the arm: dp/dr = (b*cos t + sin t, b*sin t - cos t).
         var tangent = new Vector3(SpiralB * Mathf.Cos(ang) + Mathf.Sin(ang), 0f, SpiralB * Mathf.Sin(ang) - Mathf.Cos(ang)).normalized;
@@ -392,11 +392,11 @@ internal class HurricaneVisuals
     {
         // f also sets the ring radius and the shade, so higher puffs lie farther out and look
         // brighter.
-        float f = Random.value, c = Mathf.Lerp(300f, WallTop, f);
+        float f = Random.value, height = Mathf.Lerp(300f, WallTop, f);
         // At f = 0, r is 0.95–1.35 × eye. At f = 1, it is 1.52–2.16 × eye.
         var r = _eye * Mathf.Lerp(1f, 1.6f, Mathf.Pow(f, 1.3f)) * Random.Range(0.95f, 1.35f);
-        var w = Random.Range(0f, Mathf.PI * 2f); // anywhere round the ring
-        p.position = new Vector3(Mathf.Cos(w) * r, c, Mathf.Sin(w) * r);
+        var angle = Random.Range(0f, Mathf.PI * 2f); // anywhere round the ring
+        p.position = new Vector3(Mathf.Cos(angle) * r, height, Mathf.Sin(angle) * r);
         p.startSize = Random.Range(2500f, 4500f);
         p.rotation = Random.Range(0f, 360f);
         // Darker low down, brighter toward the top.
@@ -440,10 +440,10 @@ internal class HurricaneVisuals
         }
 
         // The eye wall fades down as the player gets farther from the eye.
-        var shield = Mathf.Lerp(1f, 0.15f, World.SmoothStep(_eye * 2.5f, _eye * 5f, playerDistance));
+        var wallAlpha = Mathf.Lerp(1f, 0.15f, World.SmoothStep(_eye * 2.5f, _eye * 5f, playerDistance));
         Fx.SetColor(_scudMat, Fx.CloudShade(0.42f, 0.95f * visibility));
         Fx.SetColor(_rainMat, Fx.CloudShade(0.55f, 0.7f * visibility));
-        Fx.SetColor(_wallMat, Fx.CloudShade(0.62f, shield * visibility));
+        Fx.SetColor(_wallMat, Fx.CloudShade(0.62f, wallAlpha * visibility));
 
         // Once stopping, nothing new is emitted. Existing particles live out their 50–150 s while
         // the colour fades.

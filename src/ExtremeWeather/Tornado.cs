@@ -227,8 +227,7 @@ namespace ExtremeWeather
         public string Status()
         {
             if (Stopping) return "Dissipating";
-            float heading = _heading;
-            return World.Describe(Base) + ", moving " + World.Compass(heading);
+            return World.Describe(Base) + ", moving " + World.Compass(_heading);
         }
 
         private void Build()

@@ -299,21 +299,21 @@ namespace ExtremeWeather
             {
                 // Biases puffs upward, where the funnel is wider. For example, 0.5 becomes about
                 // 0.62.
-                float z = Mathf.Pow(Random.value, 0.7f);
-                float radius = FunnelRadius(z);
-                float sp = Random.Range(0f, Mathf.PI * 2f);
+                float t = Mathf.Pow(Random.value, 0.7f);
+                float radius = FunnelRadius(t);
+                float angle = Random.Range(0f, Mathf.PI * 2f);
                 float r = radius * Random.Range(0.5f, 0.95f);
-                float bend = _core * 0.4f * Mathf.Sin(z * Mathf.PI * 1.2f);
+                float bend = _core * 0.4f * Mathf.Sin(t * Mathf.PI * 1.2f);
                 // This system sits under _root, not the scaled core, so the height uses _top in
                 // world units. The bend is turned with the core, so new puffs wrap the mesh.
-                args.position = new Vector3(Mathf.Cos(sp) * r, z * _top,
-                    Mathf.Sin(sp) * r) + _coreSpin.localRotation * new Vector3(bend, 0f, 0f);
+                args.position = new Vector3(Mathf.Cos(angle) * r, t * _top,
+                    Mathf.Sin(angle) * r) + _coreSpin.localRotation * new Vector3(bend, 0f, 0f);
                 args.velocity = new Vector3(0f, Random.Range(3f, 10f), 0f);
                 // Never below 35, so the narrow bottom still gets visible puffs.
                 args.startSize = Mathf.Max(1.6f * radius, 35f) * Random.Range(0.8f, 1.2f);
                 args.rotation = Random.Range(0f, 360f);
                 // Warmer, dust-tinted puffs near the ground.
-                float bottom = 1f - World.SmoothStep(0.02f, 0.12f, z);
+                float bottom = 1f - World.SmoothStep(0.02f, 0.12f, t);
                 Color c = Color.Lerp(Color.white, new Color(1.05f, 0.95f, 0.85f), bottom * 0.6f);
                 c *= Random.Range(0.85f, 1.1f);
                 c.a = 1f;
@@ -332,10 +332,10 @@ namespace ExtremeWeather
             Orbit(_rim, -0.06f);
             Spin(_rim, -0.1f, 0.1f);
             Fx.FadeInOut(_rim, 0.75f, 0.2f, 0.3f);
-            var prim = _rim.GetComponent<ParticleSystemRenderer>();
+            var rimRenderer = _rim.GetComponent<ParticleSystemRenderer>();
             // maxParticleSize is a fraction of the screen. 10 lets large rim puffs stay full size
             // up close.
-            prim.maxParticleSize = 10f;
+            rimRenderer.maxParticleSize = 10f;
             _rim.Play();
             EmitRim(200);
         }

@@ -84,9 +84,9 @@ internal class Tsunami
         tsunami._crestLength = Plugin.TsunamiWidthKm.Value * 1000f;
 
         // A wave taller than 50 m gets a proportionally longer shape.
-        var vertical = Mathf.Max(1f, tsunami._height / 50f);
-        tsunami._front = 260f * vertical;
-        tsunami._back = 750 * vertical;
+        var scale = Mathf.Max(1f, tsunami._height / 50f);
+        tsunami._front = 260f * scale;
+        tsunami._back = 750 * scale;
         tsunami.Build();
         Plugin.Log.LogInfo($"Tsunami launched from the {tsunami.FromCompass} ({Plugin.TsunamiFrom.Value}) {World.Describe(tsunami.Position)}, travelling {World.Compass(Mathf.Atan2(tsunami.Direction.x, tsunami.Direction.z) * Mathf.Rad2Deg)}, "
             + $"{tsunami._height:F0} m at {tsunami._speed:F0} m/s, mode: {(tsunami.UsingCrest ? "Crest displacement input" : "fallback mesh")}.");

@@ -40,15 +40,15 @@ namespace ExtremeWeather
         {
             // The lambdas read the _dt field, not a captured value, so they see whatever
             // LateUpdate stored last.
-            _rainStep = new Action(() => _rain.LateUpdate(_dt));
-            _lensStep = new Action(() => _lens.LateUpdate(_dt));
-            _lightningStep = new Action(() => _lightning.LateUpdate(_dt));
-            _fogStep = new Action(() => _fog.LateUpdate(_dt));
-            _rainOff = new Action(_rain.Shutdown);
-            _lensOff = new Action(_lens.Shutdown);
-            _lightningOff = new Action(_lightning.Shutdown);
-            _fogOff = new Action(_fog.Shutdown);
-            _restoreLight = new Action(_lightning.RestoreLight);
+            _rainStep = () => _rain.LateUpdate(_dt);
+            _lensStep = () => _lens.LateUpdate(_dt);
+            _lightningStep = () => _lightning.LateUpdate(_dt);
+            _fogStep = () => _fog.LateUpdate(_dt);
+            _rainOff = _rain.Shutdown;
+            _lensOff = _lens.Shutdown;
+            _lightningOff = _lightning.Shutdown;
+            _fogOff = _fog.Shutdown;
+            _restoreLight = _lightning.RestoreLight;
         }
 
         private float _dt;
@@ -95,17 +95,17 @@ namespace ExtremeWeather
 
         public IEnumerable<(string, string)> Status()
         {
-            yield return new ValueTuple<string, string>("Rain on glass",
+            yield return ("Rain on glass",
                 _rainGuard.Failed ? "Stopped after errors (see log)" : _rain.Status());
             // The cloud and lens lines are listed only while their options are on.
             if (Plugin.CloudMoistureOn.Value)
-                yield return new ValueTuple<string, string>("Cloud at your craft", CloudStatus());
+                yield return ("Cloud at your craft", CloudStatus());
             if (Plugin.RainOnLens.Value)
-                yield return new ValueTuple<string, string>("Rain on lens",
+                yield return ("Rain on lens",
                     _lensGuard.Failed ? "Stopped after errors (see log)" : _lens.Status());
-            yield return new ValueTuple<string, string>("Lightning",
+            yield return ("Lightning",
                 _lightningGuard.Failed ? "Stopped after errors (see log)" : _lightning.Status());
-            yield return new ValueTuple<string, string>("Morning fog",
+            yield return ("Morning fog",
                 _fogGuard.Failed ? "Stopped after errors (see log)" : _fog.Status());
         }
 
@@ -297,12 +297,12 @@ namespace ExtremeWeather
                 {
                     // The designer counts as no view, so no effect is drawn there.
                     if (World.Scene?.Designer != null && World.Scene.Designer.Active) return ViewKind.None;
-                    var c = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.Controller;
-                    if (c == null) return ViewKind.None;
-                    if (c is Assets.Scripts.Flight.Cameras.CockpitCameraController
-                        || c is Assets.Scripts.Flight.Cameras.FirstPersonCameraController)
+                    var controller = Assets.Scripts.Flight.Cameras.CameraManagerScript.Instance?.Controller;
+                    if (controller == null) return ViewKind.None;
+                    if (controller is Assets.Scripts.Flight.Cameras.CockpitCameraController
+                        || controller is Assets.Scripts.Flight.Cameras.FirstPersonCameraController)
                         return ViewKind.Cockpit;
-                    var fp = c as Assets.Scripts.Flight.Cameras.FirstPersonCharacterCameraController;
+                    var fp = controller as Assets.Scripts.Flight.Cameras.FirstPersonCharacterCameraController;
                     // The first-person character camera counts as cockpit only while it is in
                     // cockpit mode.
                     if (fp != null) return fp.IsCockpitMode ? ViewKind.Cockpit : ViewKind.None;
