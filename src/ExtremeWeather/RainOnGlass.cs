@@ -639,7 +639,7 @@ namespace ExtremeWeather
             float frames = Mathf.Max(1, _statsFrames);
             string weather = _statsRain == 0 && _statsCloud == 0 ? "drying"
                 : _statsCloud == 0 ? "rain" : _statsRain == 0 ? "cloud"
-                : $"rain {((float)_statsRain / frames):P0} and cloud {((float)_statsCloud / frames):P0} of the time";
+                : $"rain {(_statsRain / frames):P0} and cloud {(_statsCloud / frames):P0} of the time";
             var stages = new System.Text.StringBuilder();
             for (int i = 0; i < _stageMs.Length; i++)
             {
@@ -647,9 +647,9 @@ namespace ExtremeWeather
                       .Append((_stageMs[i] / frames).ToString("F2"));
             }
             Plugin.Log.LogInfo($"Rain on glass: last {_statsTime:F0} s ({weather}, " +
-                $"{((float)_statsCockpit / frames):P0} in the cockpit): {((float)_statsDrops / frames):F0} drops on average " +
-                $"({((float)_statsRunning / frames):F0} running, {((float)_statsBeads / frames):F0} beads), " +
-                $"{((float)_statsSegs / frames):F0} trail pieces, {((float)_statsQuads / frames):F0} quads " +
+                $"{(_statsCockpit / frames):P0} in the cockpit): {(_statsDrops / frames):F0} drops on average " +
+                $"({(_statsRunning / frames):F0} running, {(_statsBeads / frames):F0} beads), " +
+                $"{(_statsSegs / frames):F0} trail pieces, {(_statsQuads / frames):F0} quads " +
                 $"on {_surfaces.Count} glass surface(s), {(_statsHits / _statsTime):F0} hits/s; " +
                 $"CPU {(_statsMs / frames):F2} ms/frame (max {_statsMaxMs:F1} ms): {stages} ms/frame (slowest scan {_statsScanMaxMs:F1} ms).");
             _statsTime = 0f;
@@ -800,7 +800,7 @@ namespace ExtremeWeather
                 if (!_loggedNoGlass)
                 {
                     _loggedNoGlass = true;
-                    Plugin.Log.LogInfo($"Rain on glass: no glass found on '{((UnityEngine.Object)craft).name}'; no drops will show on it.");
+                    Plugin.Log.LogInfo($"Rain on glass: no glass found on '{craft.name}'; no drops will show on it.");
                 }
             }
             else
@@ -808,7 +808,7 @@ namespace ExtremeWeather
                 _loggedNoGlass = false;
                 var names = new List<string>();
                 foreach (var s in _surfaces) { names.Add(s.Name); }
-                Plugin.Log.LogInfo($"Rain on glass: {_surfaces.Count} glass surface(s) on '{((UnityEngine.Object)craft).name}' " +
+                Plugin.Log.LogInfo($"Rain on glass: {_surfaces.Count} glass surface(s) on '{craft.name}' " +
                     $"({_triangles} triangles, {_totalArea:F1} m², glass render queue {_queueMin}–{_queueMax}): {string.Join(", ", names)}.");
             }
         }
@@ -1095,14 +1095,14 @@ namespace ExtremeWeather
             }
             if (Random.value > spawnChance) { return; }
 
-            float rr;
-            if (kind == Kind.Spray) { rr = Random.Range(0.0005f, 0.0009f); }
+            float radius;
+            if (kind == Kind.Spray) { radius = Random.Range(0.0005f, 0.0009f); }
             else
             {
                 // Squaring the random value favours the small end of 1.2 to 3.6 mm. In 8% of cases
                 // the radius is instead 4 to 5.5 mm.
-                rr = Mathf.Lerp(0.0012f, 0.0036f, Mathf.Pow(Random.value, 2f));
-                if (Random.value < 0.08f) { rr = Random.Range(Lift, 0.0055f); }
+                radius = Mathf.Lerp(0.0012f, 0.0036f, Mathf.Pow(Random.value, 2f));
+                if (Random.value < 0.08f) { radius = Random.Range(0.004f, 0.0055f); }
             }
 
             // A drop landing on another joins it at once.
@@ -1110,10 +1110,9 @@ namespace ExtremeWeather
             {
                 ref var o = ref _drops[i];
                 if (o.S != si || o.R <= 0f || o.Kind == Kind.Residue) { continue; }
-                float reach = (o.R + rr) * 1.1f;
-                var d = o.P - local;
-                if (d.sqrMagnitude >= reach * reach) { continue; }
-                o.R = Mathf.Min(Mathf.Pow(o.R * o.R * o.R + rr * rr * rr, 1f / 3f), 0.007f);
+                float reach = (o.R + radius) * 1.1f;
+                if ((o.P - local).sqrMagnitude >= reach * reach) { continue; }
+                o.R = Mathf.Min(Mathf.Pow(o.R * o.R * o.R + radius * radius * radius, 1f / 3f), 0.007f);
                 if (o.Kind == Kind.Spray) { o.Kind = kind; }     // rain on spray is rain
                 // Merged makes the drop draw as a blob. It is set only once the joined drop passes
                 // 1.2 mm.
@@ -1149,7 +1148,7 @@ namespace ExtremeWeather
                 P = local,
                 SegP = local,
                 Vel = Vector3.zero, Dir = Vector3.zero,
-                R = rr,
+                R = radius,
                 Age = 0f,
                 Life = kind == Kind.Spray ? Random.Range(3f, 7f) : Random.Range(50f, 120f),
                 Seed = Random.Range(0f, 100f),
@@ -1606,7 +1605,7 @@ namespace ExtremeWeather
                 // A Dir shorter than 0.5, as when it is unset, falls back to straight down the
                 // glass.
                 var heading = d.Dir.sqrMagnitude > 0.25f ? d.Dir : -up;
-                var offset = d.P + normal * Lift;   // just off the pane
+                var centre = d.P + normal * Lift;   // just off the pane
                 if (d.Running && d.Kind != Kind.Residue)
                 {
                     // The stretch since the last trail piece, so the trail reaches the drop.
@@ -1631,11 +1630,11 @@ namespace ExtremeWeather
                     face = heading;
                     // The runner is 1.7 to 2.4 widths long, longest from 0.3 m/s, with 65% of it
                     // behind the drop's centre.
-                    float width = seen / 0.6f;
+                    float width = seen / GlassTextures.RunnerHeadR;
                     float length = 2f * width * (0.85f + 0.35f * Mathf.Clamp01(speed / 0.3f));
                     wide = width;
-                    back = length * 0.65f;
-                    front = length * (1f - 0.65f);
+                    back = length * GlassTextures.RunnerHeadV;
+                    front = length * (1f - GlassTextures.RunnerHeadV);
                 }
                 else if (d.Merged || d.R > 0.0024f)
                 {
@@ -1652,23 +1651,23 @@ namespace ExtremeWeather
                 {
                     cell = CellRound;
                     face = up;
-                    wide = seen / 0.86f;
+                    wide = seen / GlassTextures.RoundR;
                     back = front = wide;
                 }
 
                 var side = Vector3.Cross(normal, face) * wide;
-                var from = offset - face * back;
-                var to = offset + face * front;
+                var from = centre - face * back;
+                var to = centre + face * front;
                 var camDir = -view / dist;
                 _drawView[k] = camDir;
                 _drawDist[k] = dist;
                 // Looking up the glass gives more sky; the share stays between 0.15 and 0.9.
                 float skyShare = Mathf.Clamp(0.5f + 0.9f * Vector3.Dot(camDir, -s.Down), 0.15f, 0.9f);
                 float extent = Mathf.Max(Mathf.Max(back, front), Mathf.Abs(wide));
-                var c0 = BodyColour(from - side - offset, up, extent, atCamera, skyShare, aSeen);
-                var c1 = BodyColour(to - side - offset, up, extent, atCamera, skyShare, aSeen);
-                var c2 = BodyColour(to + side - offset, up, extent, atCamera, skyShare, aSeen);
-                var c3 = BodyColour(from + side - offset, up, extent, atCamera, skyShare, aSeen);
+                var c0 = BodyColour(from - side - centre, up, extent, atCamera, skyShare, aSeen);
+                var c1 = BodyColour(to - side - centre, up, extent, atCamera, skyShare, aSeen);
+                var c2 = BodyColour(to + side - centre, up, extent, atCamera, skyShare, aSeen);
+                var c3 = BodyColour(from + side - centre, up, extent, atCamera, skyShare, aSeen);
                 Quad(s, from, to, side, cell, c0, c1, c2, c3);
             }
             // Glints and sheens go on top of all the drop bodies.
@@ -1685,7 +1684,7 @@ namespace ExtremeWeather
                 var toCamera = -_drawView[k];
                 var up = _drawUp[k];
                 // Highlights sit 0.0043 above the pane, just over the bodies at Lift.
-                var f = d.P + normal * 0.0043f;
+                var highlight = d.P + normal * 0.0043f;
                 float aSeen = _drawA[k];
                 // This is one pixel's size in metres at this distance. Highlights are never drawn
                 // smaller than about a pixel.
@@ -1698,15 +1697,15 @@ namespace ExtremeWeather
                     if (_drawOutside[k])
                     {
                         // Reflected off the front of the drop.
-                        var viewer = (sunLocal + toCamera).normalized;
-                        float ratio = Vector3.Dot(viewer, normal);
+                        var halfway = (sunLocal + toCamera).normalized;
+                        float ratio = Vector3.Dot(halfway, normal);
                         // A reflection shows where the half-way vector between sun and camera is
                         // within about 70° of the normal (cos 0.34). It is full from about 57°
                         // (cos 0.55).
                         if (ratio > 0.34f)
                         {
                             sun = _sunVis * 0.95f * World.SmoothStep(0.34f, 0.55f, ratio);
-                            sunShift = (viewer - normal * ratio) * (seen * 0.9f / 0.94f);
+                            sunShift = (halfway - normal * ratio) * (seen * 0.9f / 0.94f);
                         }
                     }
                     else
@@ -1722,12 +1721,12 @@ namespace ExtremeWeather
                             sunShift = (flat.sqrMagnitude > 1e-6f ? flat.normalized : up) * (seen * 0.35f);
                         }
                     }
-                    float c = sun * Mathf.Min(1f, aSeen * 1.6f);
-                    if (c > 0.03f)
+                    float glintAlpha = sun * Mathf.Min(1f, aSeen * 1.6f);
+                    if (glintAlpha > 0.03f)
                     {
                         float half = Mathf.Max(seen * 0.5f, pixel * 1.2f);
                         var across = Vector3.Cross(normal, up) * half;
-                        Quad(s, f + sunShift - up * half, f + sunShift + up * half, across, CellGlint, Tint(_sunC, c), Tint(_sunC, c));
+                        Quad(s, highlight + sunShift - up * half, highlight + sunShift + up * half, across, CellGlint, Tint(_sunC, glintAlpha), Tint(_sunC, glintAlpha));
                     }
                 }
                 // A broad soft highlight in the upper part of the drop.
@@ -1735,7 +1734,7 @@ namespace ExtremeWeather
                 {
                     float sheen = Mathf.Max(seen * 0.34f, pixel);
                     var across = Vector3.Cross(normal, up);
-                    var p = f + up * (seen * 0.42f) - across * (seen * 0.16f);
+                    var p = highlight + up * (seen * 0.42f) - across * (seen * 0.16f);
                     var c = Tint(_sheenC, 0.55f * aSeen);
                     Quad(s, p - up * sheen, p + up * sheen, across * sheen, CellSheen, c, c);
                 }
@@ -1861,7 +1860,7 @@ namespace ExtremeWeather
         {
             // UVs stay 1/32 of a cell inside each border, so filtering does not pick up the next
             // cell. Example: cell 4 spans u 0.5 to 0.625 and is drawn from about 0.504 to 0.621.
-            float u0 = (cell + 0.5f / 16) / 8f, u1 = (cell + 1 - 0.5f / 16) / 8f;
+            float u0 = (cell + 0.5f / 16) / GlassTextures.Cells, u1 = (cell + 1 - 0.5f / 16) / GlassTextures.Cells;
             int b = s.Quads * 4;
             if (b + 4 > s.Verts.Length)
             {
