@@ -108,12 +108,12 @@ namespace ExtremeWeather {
         // tornado's storm and a nearby hurricane.
         private void Sources(out float local, out float distant, out float tornado, out float hurricane) {
             float frequency = Plugin.LightningFrequency.Value;
-            float eff = Sky.Weather;
+            float weather = Sky.Weather;
             // 0 below weather 2.35 and 1 above 2.9. The distant rate is multiplied by (1 −
             // localFrac), so distant flashes hand over to local ones instead of adding to them.
-            float localFrac = World.SmoothStep(2.35f, 2.9f, eff);
+            float localFrac = World.SmoothStep(2.35f, 2.9f, weather);
             local = frequency * localFrac;
-            distant = frequency * 0.3f * World.SmoothStep(1.3f, 2f, eff) * (1f - localFrac) * Sky.Darkness;
+            distant = frequency * 0.3f * World.SmoothStep(1.3f, 2f, weather) * (1f - localFrac) * Sky.Darkness;
             tornado = WindField.TornadoOn ? frequency * 0.8f : 0;   // a tornado is always a thunderstorm
             hurricane = 0;
             if (WindField.HurricaneOn && World.InFlight)
@@ -133,9 +133,9 @@ namespace ExtremeWeather {
             // The square root skews distance toward the outer edge, where the ring has more area.
             // A draw of 0.25 lands halfway: 15250 m for 2500–28000.
             float distance = Mathf.Lerp(minDistance, maxDistance, Mathf.Sqrt(Random.value));
-            Vector3 play = World.PlayerPosition + new Vector3(Mathf.Sin(heading), 0, Mathf.Cos(heading)) * distance;
+            Vector3 ground = World.PlayerPosition + new Vector3(Mathf.Sin(heading), 0, Mathf.Cos(heading)) * distance;
             Sky.CloudLayer(out float bottom, out float top);
-            Strike(play, bottom, top, Random.value < 0.5f);
+            Strike(ground, bottom, top, Random.value < 0.5f);
         }
 
         private void SpawnTornado() {
@@ -167,10 +167,10 @@ namespace ExtremeWeather {
             // Looking almost straight up or down leaves no usable horizontal heading, so this
             // falls back to world forward.
             ahead = ahead.sqrMagnitude > 1e-4f ? ahead.normalized : Vector3.forward;
-            Vector3 play = World.PlayerPosition + ahead * Random.Range(5000f, 7000f);
+            Vector3 ground = World.PlayerPosition + ahead * Random.Range(5000f, 7000f);
             Sky.CloudLayer(out float bottom, out float top);
-            Strike(play, bottom, top, true, true);
-            return "Lightning " + World.Describe(play) + ".";
+            Strike(ground, bottom, top, true, true);
+            return "Lightning " + World.Describe(ground) + ".";
         }
 
         // ground: the strike's point below the cloud; cloudBottom/Top: the cloud slab above that point.
@@ -566,7 +566,7 @@ namespace ExtremeWeather {
                 // d runs from −1 at one edge of the strip to 1 at the other.
                 float d = (u - (width - 1) / 2f) / ((width - 1) / 2f);
                 float v = Mathf.Exp(-d * d / 0.06f) + 0.35f * Mathf.Exp(-d * d / 0.35f);   // hot core, wider dim fringe
-                for (int w = 0; w < height; w++) pixels[w * width + u] = new Color32(255, 255, 255, (byte)(255 * Mathf.Clamp01(v)));
+                for (int row = 0; row < height; row++) pixels[row * width + u] = new Color32(255, 255, 255, (byte)(255 * Mathf.Clamp01(v)));
             }
             t.SetPixels32(pixels);
             t.Apply(false, true);

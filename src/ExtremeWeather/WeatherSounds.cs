@@ -226,7 +226,7 @@ namespace ExtremeWeather
 			// Volume is full up to 2 km, then (2000/d)^0.8, so 8 km gives about 0.33. Between 20
 			// and 30 km it fades on to zero.
 			float volume = Mathf.Clamp01(Mathf.Pow(2000f / Mathf.Max(distance, 1f), 0.8f)) * (1f - World.SmoothStep(20000f, MaxThunderDistance, distance));
-			float relative = set == NearThunder ? 1f : set == MidThunder ? BlizzardBaseGain : 0.75f;
+			float relative = set == NearThunder ? 1f : set == MidThunder ? 0.85f : 0.75f;
 			float t = Mathf.Clamp01(Mathf.InverseLerp(1000f, 25000f, distance));
 			// The cutoff falls from 22 kHz at 1 km to 600 Hz at 25 km. The 0.7 power darkens it
 			// early: halfway, at 13 km, it is already near 2.4 kHz.
@@ -303,8 +303,8 @@ namespace ExtremeWeather
 		private void ApplyVoice(Voice v)
 		{
 			// Full cockpit muffling lowers thunder to 45% volume.
-			float muffle = Mathf.Lerp(1f, CockpitGain, _muffle);
-			v.Source.volume = Mathf.Clamp01(v.Volume * _master * muffle);
+			float muffleGain = Mathf.Lerp(1f, CockpitGain, _muffle);
+			v.Source.volume = Mathf.Clamp01(v.Volume * _master * muffleGain);
 			v.LowPass.cutoffFrequency = Mathf.Clamp(Mathf.Min(v.Cutoff, CockpitCutoffNow()), 10f, 22000f);
 			// The 25 m offset towards the strike gives the partly positional blend a side to pan
 			// to.
@@ -391,12 +391,12 @@ namespace ExtremeWeather
 				SetTargets();
 				if (!pausedByGame)
 				{
-					float dt2 = Time.deltaTime; // Game time, so thunder waits while the game is paused.
+					float gameDt = Time.deltaTime; // Game time, so thunder waits while the game is paused.
 					// Iterates backwards so RemoveAt doesn't skip entries.
 					for (int i = _pending.Count - 1; i >= 0; i--)
 					{
 						Pending p = _pending[i];
-						p.Delay -= dt2;
+						p.Delay -= gameDt;
 						if (p.Delay <= 0f)
 						{
 							_pending.RemoveAt(i);
@@ -428,7 +428,7 @@ namespace ExtremeWeather
 			}
 
 			// Loops.
-			float muffle = Mathf.Lerp(1f, CockpitGain, _muffle);
+			float muffleGain = Mathf.Lerp(1f, CockpitGain, _muffle);
 			float cockpitCutoff = CockpitCutoffNow();
 
 			foreach (LoopState loop in _loops)
@@ -452,7 +452,7 @@ namespace ExtremeWeather
 					}
 				}
 
-				float volume = loop.Volume * _master * (loop.Muffled ? muffle : 1f);
+				float volume = loop.Volume * _master * (loop.Muffled ? muffleGain : 1f);
 				loop.LowPass.cutoffFrequency = Mathf.Clamp(Mathf.Min(loop.Cutoff, loop.Muffled ? cockpitCutoff : 22000f), 10f, 22000f);
 				loop.Source.pitch = loop.Pitch;
 				loop.Source.spatialBlend = loop.Spatial;
@@ -506,13 +506,13 @@ namespace ExtremeWeather
 			// Blizzard wind, a little quieter when flying slowly.
 			LoopState blizzard = _loops[(int)Loop.Blizzard];
 			float strength = Blizzard.AudibleStrength;
-			float inflight = 0f;
+			float airspeed = 0f;
 			try
 			{
 				AircraftScript aircraft = World.Scene?.LocalPlayer?.Aircraft;
 				if (aircraft != null)
 				{
-					inflight = (aircraft.Velocity - aircraft.WindVelocity).magnitude;
+					airspeed = (aircraft.Velocity - aircraft.WindVelocity).magnitude;
 				}
 			}
 			catch (System.Exception)
@@ -520,7 +520,7 @@ namespace ExtremeWeather
 			}
 			// An airspeed (velocity minus wind) of 0 gives 70% volume, rising to full volume at 70
 			// m/s.
-			float speedGain = Mathf.Lerp(0.7f, 1f, World.SmoothStep(0f, 70f, inflight));
+			float speedGain = Mathf.Lerp(0.7f, 1f, World.SmoothStep(0f, 70f, airspeed));
 			blizzard.Target = WindField.BlizzardOn ? Mathf.Clamp01(strength * speedGain * BlizzardBaseGain) : 0f;
 			blizzard.Cutoff = Mathf.Lerp(6000f, 22000f, strength);
 
@@ -566,20 +566,20 @@ namespace ExtremeWeather
 				float dc = World.Flat(listener - WindField.HurricaneCenter);
 				// Loudness follows the local wind as a share of the maximum, raised to the 0.8
 				// power.
-				float closeness = Mathf.Pow(Mathf.Clamp01(WindField.Hurricane(listener).magnitude / Mathf.Max(WindField.HurricaneMaxWind, 1f)), 0.8f);
+				float loudness = Mathf.Pow(Mathf.Clamp01(WindField.Hurricane(listener).magnitude / Mathf.Max(WindField.HurricaneMaxWind, 1f)), 0.8f);
 				bool eye = dc < WindField.HurricaneEye;
 				if (eye)
 				{
 					// Winds are weak in the eye, so a floor of 0.18 keeps some sound there, dulled
 					// by the 1.5 kHz cutoff.
-					closeness = Mathf.Max(closeness, 0.18f);
+					loudness = Mathf.Max(loudness, 0.18f);
 				}
 				if (dc > WindField.HurricaneRadius)
 				{
-					closeness = 0f;
+					loudness = 0f;
 				}
-				hurricane.Target = Mathf.Clamp01(closeness * HurricaneBaseGain);
-				hurricane.Cutoff = eye ? 1500f : Mathf.Lerp(2500f, 22000f, closeness);
+				hurricane.Target = Mathf.Clamp01(loudness * HurricaneBaseGain);
+				hurricane.Cutoff = eye ? 1500f : Mathf.Lerp(2500f, 22000f, loudness);
 			}
 			else
 			{
