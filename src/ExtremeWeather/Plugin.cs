@@ -44,7 +44,7 @@ namespace ExtremeWeather
         internal static ConfigEntry<float> SnowBuildUpMinutes;
         internal static ConfigEntry<float> SnowMeltMinutes;
         internal static ConfigEntry<bool> SnowFlurries;
-        internal static ConfigEntry<bool> SnowColdWeather;
+        internal static ConfigEntry<bool> SnowOvercast;
         internal static ConfigEntry<float> SnowFog;
         internal static ConfigEntry<int> SnowFlurryParticles;
         internal static ConfigEntry<float> BlizzardIntensity;
@@ -157,7 +157,7 @@ namespace ExtremeWeather
                 "How much the falling snow cuts visibility (0 = none, 1 = as thick as the game's heavy fog).",
                 new AcceptableValueRange<float>(0f, 1f),
                 new object[] { "valdaren:label=Snow Fog", "valdaren:percent", "valdaren:step=0.05" }));
-            SnowColdWeather = Config.Bind("Snow", "OvercastWhileSnowing", true, new ConfigDescription(
+            SnowOvercast = Config.Bind("Snow", "OvercastWhileSnowing", true, new ConfigDescription(
                 "Turn the sky overcast while it snows.", null,
                 new object[] { "valdaren:label=Overcast While Snowing" }));
 
@@ -738,7 +738,7 @@ namespace ExtremeWeather
             // ToList runs the lazy StatusRows iterator inside this try, so an exception thrown
             // while building the rows becomes a single error row here instead of escaping into the
             // menu's own enumeration. With no plugin instance the menu gets an empty list.
-            try { return (IEnumerable<(string, string)>)_instance?.StatusRows().ToList() ?? new List<(string, string)>(); }
+            try { return _instance?.StatusRows().ToList() ?? new List<(string, string)>(); }
             catch (Exception e) { return new List<(string, string)> { ("Status unavailable", e.Message) }; }
         };
 

@@ -88,7 +88,7 @@ namespace ExtremeWeather
             // while neither snowfall nor a blizzard is on, over SnowMeltMinutes in the same way.
             if (Snowing)
             {
-                if (Plugin.SnowColdWeather.Value)
+                if (Plugin.SnowOvercast.Value)
                     WeatherControl.Request(1.9f);
                 // Visibility from the falling snow.
                 Atmosphere.RequestFog(Plugin.SnowFog.Value * Mathf.Clamp01(0.3f + Progress * 3f));

@@ -87,9 +87,9 @@ namespace ExtremeWeather
 			{
 				return Vector3.zero;
 			}
-			float tyB = p.y - TornadoBase.y;
-			float topT = TornadoTop;
-			if (tyB > topT + 2000f)
+			float height = p.y - TornadoBase.y;
+			float top = TornadoTop;
+			if (height > top + 2000f)
 			{
 				return Vector3.zero;
 			}
@@ -97,28 +97,28 @@ namespace ExtremeWeather
 			float coreR = Mathf.Max(TornadoCore, 10f);
 			float maxWind = TornadoMaxWind;
 			// Above the top, the wind falls by a factor of e every 400 m.
-			float asenT = tyB <= topT ? 1f : Mathf.Exp(-(tyB - topT) / 400f);
+			float heightFade = height <= top ? 1f : Mathf.Exp(-(height - top) / 400f);
 			// Speed rises linearly to maxWind at the core edge, then falls as (core/len)^0.75.
 			// With 80 m/s and a 200 m core, 800 m gives about 28 m/s.
-			float tEased = len < coreR ? maxWind * len / coreR : maxWind * Mathf.Pow(coreR / len, 0.75f);
+			float tangent = len < coreR ? maxWind * len / coreR : maxWind * Mathf.Pow(coreR / len, 0.75f);
 			// Tapers to zero between 0.55 times the reach and the reach.
-			float edge2T = 1f - World.SmoothStep(reach * 0.55f, reach, len);
-			tEased *= edge2T * asenT;
-			tEased *= 0.85f + 0.3f * Mathf.PerlinNoise(Time.time * 0.7f, len * 0.01f);
+			float edgeFade = 1f - World.SmoothStep(reach * 0.55f, reach, len);
+			tangent *= edgeFade * heightFade;
+			tangent *= 0.85f + 0.3f * Mathf.PerlinNoise(Time.time * 0.7f, len * 0.01f);
 			// Inflow is 40% of the swirl near the ground and is gone by 500 m above the base.
-			float rad = -tEased * 0.4f * (1f - World.SmoothStep(50f, 500f, tyB));
+			float inflow = -tangent * 0.4f * (1f - World.SmoothStep(50f, 500f, height));
 			// Updraft concentrated under the core, fading in from just below the base.
-			float weight = len / (coreR * 1.3f);
-			float upNow = maxWind * 0.5f * Mathf.Exp(-weight * weight) * asenT * World.SmoothStep(-20f, 60f, tyB);
+			float fromCore = len / (coreR * 1.3f);
+			float up = maxWind * 0.5f * Mathf.Exp(-fromCore * fromCore) * heightFade * World.SmoothStep(-20f, 60f, height);
 			if (len < 0.01f)
 			{
-				return new Vector3(0f, upNow, 0f);
+				return new Vector3(0f, up, 0f);
 			}
 			float unx = tx / len;
 			float unz = tz / len;
 			// (-unz, unx) is the radial turned a quarter to the left, so the swirl runs
 			// counter-clockwise seen from above.
-			return new Vector3(-unz * tEased + unx * rad, upNow, unx * tEased + unz * rad);
+			return new Vector3(-unz * tangent + unx * inflow, up, unx * tangent + unz * inflow);
 		}
 
 		/// <summary>
@@ -136,32 +136,32 @@ namespace ExtremeWeather
 			}
 			float len = Mathf.Sqrt(sq);
 			// Height here is measured above sea level, not above the centre.
-			float tyB = p.y - World.SeaLevel;
+			float height = p.y - World.SeaLevel;
 			float coreR = Mathf.Max(HurricaneEye, 500f);
 			float maxWind = HurricaneMaxWind;
 			// Inside the eye, speed grows with the square of the radius; outside, it falls with
 			// its square root. A 6000 m eye at 24000 m gives half of maxWind.
 			float tangent = len < coreR ? maxWind * (len / coreR) * (len / coreR) : maxWind * Mathf.Sqrt(coreR / len);
 			tangent *= 1f - World.SmoothStep(radius * 0.5f, radius, len);
-			float asen = tyB < 3000f ? 1f : Mathf.Exp(-(tyB - 3000f) / 3000f);
-			tangent *= asen;
+			float heightFade = height < 3000f ? 1f : Mathf.Exp(-(height - 3000f) / 3000f);
+			tangent *= heightFade;
 			float ang = Mathf.Atan2(dz, dx);
 			// Two spiral arms vary the speed by 15% either way. Max keeps the log finite at the
 			// centre.
 			float spiral = 1f + 0.15f * Mathf.Sin(ang * 2f - Mathf.Log(Mathf.Max(len, 1f)) * 6f + Time.time * 0.05f);
 			float noise = 0.8f + 0.4f * Mathf.PerlinNoise(p.x * 0.002f + Time.time * 0.35f, p.z * 0.002f - Time.time * 0.2f);
 			tangent *= spiral * noise;
-			float rad = -tangent * 0.3f * (1f - World.SmoothStep(300f, 2000f, tyB));
-			float outsideW = (len - coreR) / (0.35f * coreR);
+			float inflow = -tangent * 0.3f * (1f - World.SmoothStep(300f, 2000f, height));
+			float fromWall = (len - coreR) / (0.35f * coreR);
 			// An updraft ring of up to 8 m/s sits on the eye wall.
-			float up = 8f * Mathf.Exp(-outsideW * outsideW) * asen;
+			float up = 8f * Mathf.Exp(-fromWall * fromWall) * heightFade;
 			if (len < 0.01f)
 			{
 				return new Vector3(0f, up, 0f);
 			}
 			float unx = dx / len;
 			float unz = dz / len;
-			return new Vector3(-unz * tangent + unx * rad, up, unx * tangent + unz * rad);
+			return new Vector3(-unz * tangent + unx * inflow, up, unx * tangent + unz * inflow);
 		}
 
 		/// <summary>
@@ -174,8 +174,8 @@ namespace ExtremeWeather
 			{
 				return Vector3.zero;
 			}
-			float tyB = p.y - World.SeaLevel;
-			float asen = tyB < 3000f ? 1f : Mathf.Exp(-(tyB - 3000f) / 2500f);
+			float height = p.y - World.SeaLevel;
+			float heightFade = height < 3000f ? 1f : Mathf.Exp(-(height - 3000f) / 2500f);
 			float t = Time.time;
 			Vector3 dir = BlizzardDir;
 			// Noise is sampled in coordinates that move with the wind, so gusts drift downwind.
@@ -187,7 +187,7 @@ namespace ExtremeWeather
 			// The direction veers by up to about 0.25 rad either way.
 			float veer = (Mathf.PerlinNoise(u * 0.002f + seed * 0.5f, v * 0.002f - t * 0.02f) - 0.5f) * 0.5f;
 			// Speed never drops below 30% of the set speed.
-			float mag = speed * Mathf.Max(0.3f, 1f + gust * 1.3f + jitter * 0.5f) * asen;
+			float mag = speed * Mathf.Max(0.3f, 1f + gust * 1.3f + jitter * 0.5f) * heightFade;
 			float cos = Mathf.Cos(veer);
 			float sin = Mathf.Sin(veer);
 			float hx = dir.x * cos - dir.z * sin;

@@ -71,13 +71,13 @@ internal static class Session
         try
         {
             var game = Game.Instance;
-            var players = game?.NetworkGameManager;
-            var net = players ? players.NetworkManager : null;
+            var manager = game?.NetworkGameManager;
+            var net = manager ? manager.NetworkManager : null;
             // Without a started server this machine is not treated as host.
             if (net == null || !net.IsServerStarted) return;
 
             _host = true;
-            _others = CountOthers(players, net);
+            _others = AnyOthers(manager, net);
         }
         catch (Exception)
         {
@@ -86,11 +86,11 @@ internal static class Session
         }
     }
 
-    private static bool CountOthers(NetworkGameManager players, NetworkManager net)
+    private static bool AnyOthers(NetworkGameManager manager, NetworkManager net)
     {
         // A non-NPC remote player is enough; failing that, any client connection that isn't local
         // also counts.
-        var remotes = players.RemotePlayers;
+        var remotes = manager.RemotePlayers;
         if (remotes != null) foreach (var p in remotes)
         {
             if (p != null && !p.IsNPC) return true;
