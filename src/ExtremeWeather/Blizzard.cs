@@ -320,7 +320,7 @@ internal class Blizzard
             // The up hint is swapped when the fall is near vertical, because LookRotation is
             // undefined with a forward parallel to up.
             var up = Mathf.Abs(Vector3.Dot(fall, Vector3.up)) > 0.95f ? Vector3.forward : Vector3.up;
-            var direction = Quaternion.LookRotation(fall, up);
+            var rotation = Quaternion.LookRotation(fall, up);
 
             foreach (var layer in _layers)
             {
@@ -331,7 +331,7 @@ internal class Blizzard
                 float fallLength = speed * layer.Lifetime;
                 var shape = ps.shape;
                 shape.scale = new Vector3(layer.Box.x, layer.Box.y, layer.Box.z + fallLength);
-                ps.transform.SetPositionAndRotation(camPos - fall * (fallLength * 0.5f), direction);
+                ps.transform.SetPositionAndRotation(camPos - fall * (fallLength * 0.5f), rotation);
 
                 var main = ps.main;
                 int max = MaxFor(layer.Share, layer.Puffs);

@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using UnityEngine;
 using UnityEngine.Rendering;
-using EnviroLightning = Enviro.EnviroLightningModule;
+using EnviroLightningModule = Enviro.EnviroLightningModule;
 using EnviroManager = Enviro.EnviroManager;
 using EnviroManagerBase = Enviro.EnviroManagerBase;
 using Object = UnityEngine.Object;
@@ -502,7 +502,7 @@ namespace ExtremeWeather {
             _loggedEnviro = true;
             try {
                 EnviroManager mgr = EnviroManager.instance;
-                EnviroLightning m = mgr != null ? mgr.Lightning : null;
+                EnviroLightningModule m = mgr != null ? mgr.Lightning : null;
                 Plugin.Log.LogInfo(m == null ? "Distant lightning: the game's Enviro has no lightning module; all flashes are ours."
                     : "Distant lightning: Enviro lightning module present (bolt prefab " + (m.Settings?.prefab != null ? "set" : "missing") + "); ours add the distant flashes.");
             } catch (Exception) { }

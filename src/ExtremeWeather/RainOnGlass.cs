@@ -965,8 +965,8 @@ namespace ExtremeWeather
         // needed by the walking, spawning and drawing.
         private void UpdateFrames(Camera cam, Vector3 air)
         {
-            float? minY = null;
-            try { minY = GameWorld.Instance.FloatingOriginSeaLevel; }
+            float? seaLevel = null;
+            try { seaLevel = GameWorld.Instance.FloatingOriginSeaLevel; }
             catch (Exception) { }
             var camPos = cam != null ? cam.transform.position : Vector3.zero;
             _totalArea = 0f;
@@ -985,7 +985,7 @@ namespace ExtremeWeather
                 // camera.
                 s.CamDist = cam != null ? Mathf.Sqrt(s.Bounds.SqrDistance(s.CamLocal)) : 0f;
                 // A surface whose middle is below sea level is under water.
-                if (minY.HasValue && s.Matrix.MultiplyPoint3x4(s.Bounds.center).y < minY.Value) { s.Live = false; }
+                if (seaLevel.HasValue && s.Matrix.MultiplyPoint3x4(s.Bounds.center).y < seaLevel.Value) { s.Live = false; }
                 // Only live surfaces count toward the area that rain is spread over.
                 if (s.Live) { _totalArea += s.Area; }
             }
@@ -1198,13 +1198,13 @@ namespace ExtremeWeather
                 // What the drop's grip holds against; bigger drops hold less.
                 float yield = GripScale * 9.81f * grip * d.Grip * (0.003f / r) * (0.003f / r);
                 float pull = mag / Mathf.Max(yield, 1e-4f);
-                bool was = d.Running;
+                bool wasRunning = d.Running;
                 // A drop starts running when pull goes above 1 and keeps running until pull falls
                 // to 0.6. Without this gap it would switch state every frame near the limit.
                 if (d.Running ? pull > 0.6f : pull > 1f)
                 {
                     d.Running = true;
-                    if (!was) { d.SegP = d.P; d.SegT = _now; }   // a new track begins where this drop starts
+                    if (!wasRunning) { d.SegP = d.P; d.SegT = _now; }   // a new track begins where this drop starts
                     // Speed grows by 0.015 m/s for every m/s² of pull above 0.6 of the grip, up to
                     // runCap.
                     float run = Mathf.Min((mag - yield * 0.6f) * 0.015f, runCap);
@@ -1219,7 +1219,7 @@ namespace ExtremeWeather
                 else
                 {
                     d.Running = false;
-                    if (was) { EndTrail(ref d); }   // it may start running again later; that is a new trail
+                    if (wasRunning) { EndTrail(ref d); }   // it may start running again later; that is a new trail
                     // A resting drop under 0.45 of its grip stays put. Between 0.45 and 1 it
                     // creeps at up to 1.5 cm/s.
                     float drift = pull > 0.45f && mag > 1e-4f ? 0.015f * World.SmoothStep(0.45f, 1f, pull) : 0f;

@@ -519,10 +519,10 @@ namespace ExtremeWeather
                         float crescent = World.SmoothStep(.5f, .78f, dr) * (1f - World.SmoothStep(.78f, .92f, dr)) * Mathf.Clamp01(-v * 1.4f);
                         dropShade += .45f * crescent; dropAlpha += .2f * crescent;
                         // Two highlights
-                        float bl = 1f - World.SmoothStep(0f, .24f, Vector2.Distance(new Vector2(u, v), new Vector2(-.34f, .42f)));
-                        float bs = 1f - World.SmoothStep(0f, .12f, Vector2.Distance(new Vector2(u, v), new Vector2(.3f, -.45f)));
-                        dropShade = Mathf.Lerp(dropShade, 1f, Mathf.Max(bl, bs * .6f));
-                        dropAlpha = Mathf.Max(dropAlpha, Mathf.Max(bl * .95f, bs * .5f));
+                        float bigHighlight = 1f - World.SmoothStep(0f, .24f, Vector2.Distance(new Vector2(u, v), new Vector2(-.34f, .42f)));
+                        float smallHighlight = 1f - World.SmoothStep(0f, .12f, Vector2.Distance(new Vector2(u, v), new Vector2(.3f, -.45f)));
+                        dropShade = Mathf.Lerp(dropShade, 1f, Mathf.Max(bigHighlight, smallHighlight * .6f));
+                        dropAlpha = Mathf.Max(dropAlpha, Mathf.Max(bigHighlight * .95f, smallHighlight * .5f));
                     }
                     px[y * (s * 2) + x] = Pixel(dropShade, dropAlpha);
 

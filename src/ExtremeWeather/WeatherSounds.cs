@@ -534,20 +534,20 @@ namespace ExtremeWeather
 				// Full volume within 1.5 times the core radius (at least 50 m), then
 				// (inner/d)^0.8. With a 200 m core, 1200 m gives about 0.33. The sound fades out
 				// between 6 and 9 km.
-				float reach = Mathf.Max(WindField.TornadoCore, 50f);
-				float inner = reach * 1.5f;
+				float core = Mathf.Max(WindField.TornadoCore, 50f);
+				float inner = core * 1.5f;
 				float closeness = d <= inner ? 1f : Mathf.Pow(inner / d, 0.8f);
 				closeness *= 1f - World.SmoothStep(6000f, 9000f, d);
 				// Above the tornado top, volume drops by up to 60% over 1.5 km.
 				closeness *= 1f - 0.6f * World.SmoothStep(WindField.TornadoTop, WindField.TornadoTop + 1500f, listener.y - WindField.TornadoBase.y);
-				// From twice the reach out to 6 km, the cutoff goes from 22 kHz to 700 Hz and the
+				// From twice the core radius out to 6 km, the cutoff goes from 22 kHz to 700 Hz and the
 				// pitch from 1 to 0.85.
-				float t = Mathf.InverseLerp(reach * 2f, 6000f, d);
+				float t = Mathf.InverseLerp(core * 2f, 6000f, d);
 				tornado.Target = Mathf.Clamp01(closeness * TornadoBaseGain);
 				tornado.Cutoff = 22000f * Mathf.Pow(700f / 22000f, t);
 				tornado.Pitch = Mathf.Lerp(1f, 0.85f, t);
 				// Mono within the core radius, turning partly positional out to three times it.
-				tornado.Spatial = Mathf.Lerp(0f, 0.6f, Mathf.InverseLerp(reach, reach * 3f, d));
+				tornado.Spatial = Mathf.Lerp(0f, 0.6f, Mathf.InverseLerp(core, core * 3f, d));
 				// Right over the base, the previous direction is kept.
 				if (d > 1f)
 				{
